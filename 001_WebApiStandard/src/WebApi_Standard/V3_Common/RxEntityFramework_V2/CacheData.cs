@@ -1,0 +1,6 @@
+namespace Elvavo.RxEntityFramework
+{
+    internal class  CacheData
+    {
+    }
+}

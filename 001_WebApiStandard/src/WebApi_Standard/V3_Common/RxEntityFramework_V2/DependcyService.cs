@@ -1,0 +1,13 @@
+namespace Elvavo.RxEntityFramework
+{
+    public class DependcyService
+    {
+
+        public void Start()
+        {
+        }
+        public void Stop()
+        {
+        }
+    }
+}
