@@ -7,7 +7,6 @@ using System.Linq;
 using System.Web;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Runtime.Remoting.Messaging;
 using System.Threading.Tasks;
 using System.Linq.Expressions;
 using System.Collections.ObjectModel;
@@ -16,9 +15,7 @@ using Microsoft.Data.SqlClient;
 using Elvavo.RxControls.Data;
 using Elvavo.RxControls.Data.Entity;
 using Elvavo.RxEntityFramework.DbDac;
-using Elvavo.RxEntityFramework.Models;
 using Elvavo.RxEntityFramework.Data;
-using Elvavo.RxEntityFramework.Static;
 namespace Elvavo.RxEntityFramework
 {
     /// <summary>

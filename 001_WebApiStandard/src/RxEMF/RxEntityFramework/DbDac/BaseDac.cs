@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using Elvavo.RxControls.Data;
 using Elvavo.RxControls.Data.Entity;
 
 namespace Elvavo.RxEntityFramework.DbDac
@@ -131,6 +133,169 @@ namespace Elvavo.RxEntityFramework.DbDac
         }
         public abstract Task<List<T>> ExecuteEntityModels<T>(IEntityDataService<T> eds, EntityDbService<T> dbs = null) where T : BaseEntity;
         public abstract Task<List<T>> ExecuteReaderEntityModels<T>(IEntityDataService<T> eds, EntityDbService<T> dbs = null) where T : BaseEntity;
+        protected async Task<List<T>> _ExecuteEntityModels<T>(IEntityDataService<T> eds, EntityDbService<T> dbs = null) where T : BaseEntity
+        {
+
+            if (dbs != null && dbs.ModelContainList.Count > 0)
+            {
+
+                var dt = await ExecuteDataTable();
+                var result = new List<T>();
+                foreach (DataRow row in dt.Rows)
+                {
+                    T item = DataModelConverter.ToModel<T>(row);
+
+                    foreach (EntityJoinInfo join in dbs.ModelContainList)
+                    {
+                        _EntityPropDataBinder(join, item, row);
+                    }
+                    item.ModelRaiseEvent();
+                    result.Add(item);
+                }
+                return result;
+            }
+            else
+            {
+                var items = await ExecuteModels<T>();
+                foreach (var item in items)
+                {
+                    eds.ModelRaiseEvent(item);
+                }
+
+
+                return items;
+            }
+        }
+        protected async Task<List<T>> _ExecuteReaderEntityModels<T>(IEntityDataService<T> eds, EntityDbService<T> dbs = null) where T : BaseEntity
+        {
+            await Task.Delay(0);
+            DbDataReader reader = null;
+            bool autoConnection = false;
+            List<T> result = new List<T>();
+            Dictionary<string, T> dict = new Dictionary<string, T>();
+            List<string> columns = new List<string>();
+            int count = 0;
+            var _cmd = Command;
+            try
+            {
+                if (_cmd.Connection.State == ConnectionState.Closed)
+                {
+                    Open();
+                    autoConnection = true;
+                }
+
+                reader = _cmd.ExecuteReader();
+
+                while (reader.Read())
+                {
+                    if (count++ == 0)
+                    {
+                        for (int cnt = 0; cnt < reader.FieldCount; cnt++)
+                        {
+                            columns.Add(reader.GetName(cnt));
+                        }
+                    }
+
+                    T item = DataModelConverter.ToModel<T>(reader, columns, EntityHelper._GetTargetField(typeof(T)));
+                    var keyString = dbs.GetKeyColumnsValueToString(item, DataBaseTypes.MySql);
+
+                    var isAdd = true;
+                    if (dict.Any(x => x.Key == keyString))
+                    {
+                        item = dict.Where(x => x.Key == keyString).First().Value;
+                        isAdd = false;
+                    }
+                    else
+                    {
+                        dict.Add(keyString, item);
+                    }
+
+                    if (dbs != null && dbs.ModelContainList.Count > 0)
+                    {
+                        foreach (EntityJoinInfo join in dbs.ModelContainList)
+                        {
+                            _EntityPropDataBinder(join, item, reader, columns);
+                        }
+                    }
+
+                    if (isAdd)
+                    {
+                        item.ModelRaiseEvent();
+                        result.Add(item);
+                    }
+                }
+                return result;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message ?? "");
+                throw ex;
+            }
+            finally
+            {
+                if (reader != null && !reader.IsClosed) reader.Close();
+                if (autoConnection) Close();
+            }
+        }
+
+        protected void _EntityPropDataBinder(EntityJoinInfo join, object item, DataRow row)
+        {
+            PropertyInfo pi = null;
+            object item_value = item;
+            foreach (string mem in join.MemberPath)
+            {
+                if (pi == null)
+                {
+                    pi = item_value.GetType().GetProperty(mem);
+                }
+                else
+                {
+                    item_value = pi.GetValue(item_value);
+                    pi = item_value.GetType().GetProperty(mem);
+                }
+            }
+
+            var obj = DataModelConverter.ToModel(pi.PropertyType, row, join.AsName);
+            pi.SetValue(item_value, obj);
+        }
+
+        protected void _EntityPropDataBinder(EntityJoinInfo join, object item, DbDataReader rdr, List<string> rdr_columns)
+        {
+            PropertyInfo pi = null;
+            object item_value = item;
+            foreach (string mem in join.MemberPath)
+            {
+                if (pi == null)
+                {
+                    pi = item_value.GetType().GetProperty(mem);
+                }
+                else
+                {
+                    item_value = pi.GetValue(item_value);
+                    pi = item_value.GetType().GetProperty(mem);
+                }
+            }
+
+            // 檢查屬性是否為 List<> 類型
+            if (pi.PropertyType.IsGenericType && pi.PropertyType.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                Type listT = pi.PropertyType.GetGenericArguments()[0];
+                var dr = (System.Collections.IList)pi.GetValue(item_value);
+                if (dr == null)
+                {
+                    dr = (System.Collections.IList)Activator.CreateInstance(pi.PropertyType);
+                    pi.SetValue(item_value, dr);
+                }
+
+                var value = DataModelConverter.ToModel(listT, rdr, join.AsName, rdr_columns, EntityHelper._GetTargetField(listT));
+                dr.Add(value);
+            }
+            else
+            {
+                var obj = DataModelConverter.ToModel(pi.PropertyType, rdr, join.AsName, rdr_columns, EntityHelper._GetTargetField(pi.PropertyType));
+                pi.SetValue(item_value, obj);
+            }
+        }
         #endregion
         #region 数据对象条件
 

@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Data.Common;
 using System.Linq;
 using System.Reflection;
 using System.Security;
 using Microsoft.Data.SqlClient;
 using Elvavo.RxControls.Data.Entity;
 
-namespace RxEntityFramework.DbDac
+namespace Elvavo.RxControls.Data
 {
     public class DataModelConverter
     {
@@ -27,7 +28,7 @@ namespace RxEntityFramework.DbDac
         /// <param name="data"></param>        
         /// <returns></returns>
         [SecuritySafeCritical]
-        public static object ToModel<T>(DataRow data)
+        public static T ToModel<T>(DataRow data)
         {
             object instance = Activator.CreateInstance(typeof(T));
             Type t = instance.GetType();
@@ -102,10 +103,10 @@ namespace RxEntityFramework.DbDac
                 }
             }
 
-            return instance;
+            return (T)instance;
         }
 
-        public static object ToModel<T>(SqlDataReader rdr, List<string> rdr_columns)
+        public static T ToModel<T>(DbDataReader rdr, List<string> rdr_columns, PropertyInfo[] props)
         {
             object instance = Activator.CreateInstance(typeof(T));
             Type t = instance.GetType();
@@ -121,7 +122,7 @@ namespace RxEntityFramework.DbDac
             }
 
             // Set the properties.
-            foreach (PropertyInfo oProp in t.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
+            foreach (PropertyInfo oProp in props)
             {
 
                 if (IgnoreList.Contains(oProp.Name))
@@ -179,7 +180,7 @@ namespace RxEntityFramework.DbDac
                     oProp.SetValue(__objectStateEntry, t.GetProperty(oProp.Name).GetValue(instance, null), null);
                 }
             }
-            return instance;
+            return (T)instance;
         }
 
         public static object ToModel(Type type, DataRow data, string asName = null)
@@ -263,7 +264,7 @@ namespace RxEntityFramework.DbDac
             return instance;
         }
 
-        public static object ToModel(Type type, SqlDataReader rdr, string asName = null, List<string> rdr_columns = null)
+        public static object ToModel(Type type, DbDataReader rdr, string asName, List<string> rdr_columns, PropertyInfo[] props)
         {
             object instance = Activator.CreateInstance(type);
 
@@ -278,7 +279,7 @@ namespace RxEntityFramework.DbDac
             }
 
             // Set the properties.
-            foreach (PropertyInfo oProp in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
+            foreach (PropertyInfo oProp in props)
             {
                 if (IgnoreList.Contains(oProp.Name))
                 {
@@ -358,10 +359,10 @@ namespace RxEntityFramework.DbDac
             return Convert.ChangeType(value, t);
         }
 
-        public static ObservableCollection<T> ToModels<T>(DataTable dt)
+        public static List<T> ToModels<T>(DataTable dt)
         {
             Type argument = typeof(T);
-            dynamic list = CreateGeneric(typeof(ObservableCollection<>), argument);
+            dynamic list = CreateGeneric(typeof(List<>), argument);
 
             foreach (DataRow dr in dt.Rows)
             {

@@ -1,0 +1,9 @@
+namespace Elvavo.RxEntityFramework.DbDac
+{
+    /// <summary>
+    /// Data access object (BaseDac)
+    /// </summary>
+    public interface IDbDac
+    {
+    }
+}

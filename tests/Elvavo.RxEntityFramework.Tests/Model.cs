@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Elvavo.RxControls.Data.Entity;
+using Elvavo.RxEntityFramework;
+using Elvavo.RxEntityFramework.DbDac;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Elvavo.RxEntityFramework.Tests
+{
+    [Table("Customer")]
+    public class Customer : BaseEntity
+    {
+        int id; string name; int level; bool active; DateTime? joined; DateTime? createdAt;
+
+        [Key, DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+        public int Id { get => id; set { id = value; OnPropertyChanged(); } }
+        public string Name { get => name; set { name = value; OnPropertyChanged(); } }
+        public int Level { get => level; set { level = value; OnPropertyChanged(); } }
+        public bool Active { get => active; set { active = value; OnPropertyChanged(); } }
+        public DateTime? Joined { get => joined; set { joined = value; OnPropertyChanged(); } }
+        [DbValue("getdate()")]
+        public DateTime? CreatedAt { get => createdAt; set { createdAt = value; OnPropertyChanged(); } }
+        [EntityJoin(Mapping = new[] { "Id = CustomerId" })]
+        public List<Order> Orders { get; set; }
+    }
+
+    [Table("Orders")]
+    public class Order : BaseEntity
+    {
+        int id; int customerId; decimal amount;
+
+        [Key, DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+        public int Id { get => id; set { id = value; OnPropertyChanged(); } }
+        public int CustomerId { get => customerId; set { customerId = value; OnPropertyChanged(); } }
+        public decimal Amount { get => amount; set { amount = value; OnPropertyChanged(); } }
+        [EntityJoin(Mapping = new[] { "CustomerId = Id" })]
+        public Customer Customer { get; set; }
+    }
+
+    [Table("OrderLine")]
+    public class OrderLine : BaseEntity
+    {
+        int id; int orderId; string product;
+
+        [Key, DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+        public int Id { get => id; set { id = value; OnPropertyChanged(); } }
+        public int OrderId { get => orderId; set { orderId = value; OnPropertyChanged(); } }
+        public string Product { get => product; set { product = value; OnPropertyChanged(); } }
+        [EntityJoin(Mapping = new[] { "OrderId = Id" })]
+        public Order Order { get; set; }
+    }
+
+    /// <summary>
+    /// The MariaDB test database (RXEF_MYSQL, set by .ci/mariadb.sh), laid anew for each test
+    /// </summary>
+    public static class Db
+    {
+        public static string ConnectionString =>
+            Environment.GetEnvironmentVariable("RXEF_MYSQL") ?? throw new InvalidOperationException("RXEF_MYSQL is not set: source .ci/mariadb.sh");
+
+        public static void Reset()
+        {
+            Exec(@"DROP TABLE IF EXISTS OrderLine, Orders, Customer;
+CREATE TABLE Customer (Id INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(50), Level INT NOT NULL, Active TINYINT(1) NOT NULL, Joined DATETIME NULL, CreatedAt DATETIME NULL);
+CREATE TABLE Orders (Id INT AUTO_INCREMENT PRIMARY KEY, CustomerId INT NOT NULL, Amount DECIMAL(10,2) NOT NULL);
+CREATE TABLE OrderLine (Id INT AUTO_INCREMENT PRIMARY KEY, OrderId INT NOT NULL, Product VARCHAR(50));
+INSERT INTO Customer (Name, Level, Active, Joined) VALUES ('Alice', 1, 1, '2024-01-10'), ('Bob', 2, 0, '2024-03-05'), ('Carol', 3, 1, NULL);
+INSERT INTO Orders (CustomerId, Amount) VALUES (1, 10.50), (1, 99.00), (2, 50.00);
+INSERT INTO OrderLine (OrderId, Product) VALUES (1, 'pen'), (2, 'ink'), (3, 'pad');");
+        }
+
+        public static object Scalar(string sql) => Exec(sql);
+
+        static object Exec(string sql)
+        {
+            using var conn = new MySqlConnection(ConnectionString);
+            conn.Open();
+            using var cmd = new MySqlCommand(sql, conn);
+            return cmd.ExecuteScalar();
+        }
+
+        public static EntityRepository<T> Repo<T>() where T : BaseEntity, new()
+        {
+            return new EntityRepository<T> { Dac = new MySqlDac { ConnectionString = ConnectionString }, DbType = DataBaseTypes.MySql };
+        }
+    }
+}
