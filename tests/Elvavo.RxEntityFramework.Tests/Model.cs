@@ -56,6 +56,41 @@ namespace Elvavo.RxEntityFramework.Tests
     }
 
     /// <summary>
+    /// Orders with its customer joined on every read (Mode Auto) and always joined when nested (IsAlwaysJoin)
+    /// </summary>
+    [Table("Orders")]
+    public class OrderView : BaseEntity
+    {
+        public int Id { get; set; }
+        public int CustomerId { get; set; }
+        public decimal Amount { get; set; }
+        [EntityJoin(Mapping = new[] { "CustomerId = Id" }, Mode = EntityMappingModes.Auto, IsAlwaysJoin = true, TargetFilter = "[AUTO].Level > 0")]
+        public Customer Customer { get; set; }
+    }
+
+    [Table("OrderLine")]
+    public class LineView : BaseEntity
+    {
+        [Key]
+        public int Id { get; set; }
+        public string Product { get; set; }
+        public int OrderId { get; set; }
+        [EntityJoin(Mapping = new[] { "OrderId = Id" }, Mode = EntityMappingModes.Auto)]
+        public OrderView Order { get; set; }
+    }
+
+    /// <summary>
+    /// A self-reference that is always joined: a cycle
+    /// </summary>
+    public class Node : BaseEntity
+    {
+        public int Id { get; set; }
+        public int ParentId { get; set; }
+        [EntityJoin(Mapping = new[] { "ParentId = Id" }, Mode = EntityMappingModes.Auto, IsAlwaysJoin = true)]
+        public Node Parent { get; set; }
+    }
+
+    /// <summary>
     /// The MariaDB test database (RXEF_MYSQL, set by .ci/mariadb.sh), laid anew for each test
     /// </summary>
     public static class Db

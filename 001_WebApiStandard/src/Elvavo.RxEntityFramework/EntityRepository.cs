@@ -488,6 +488,7 @@ namespace Elvavo.RxEntityFramework
                 }
                 else
                 {
+                    if (opt.Top > 0) dbService.TopCount = opt.Top;
                     _EntityMapping(dbService);
                 }
 
@@ -559,7 +560,7 @@ namespace Elvavo.RxEntityFramework
         /// <summary>
         /// Entity Left Join
         /// </summary>
-        public void LeftJoin(EntityFieldnfo entityProp, string as_name, string member_full_path, string[] join_columns = null,BaseDac dac = null,bool use_mapping=true)
+        public void LeftJoin(EntityFieldnfo entityProp, string as_name, string member_full_path, string[] join_columns = null,BaseDac dac = null,bool use_mapping=true, int lvl = 1)
         {
             var joinItem = entityProp.EntityJoinItems.First();
 
@@ -642,7 +643,7 @@ namespace Elvavo.RxEntityFramework
 
             if(use_mapping)
             {
-                CreateEntityMapping(entityProp.Property, entityProp.Property.Name, info.AsName, member_full_path, 1, dac: dac);
+                CreateEntityMapping(entityProp.Property, entityProp.Property.Name, info.AsName, member_full_path, lvl, dac: dac);
             }
         }
 
@@ -684,7 +685,7 @@ namespace Elvavo.RxEntityFramework
 
                     membership += item.Property.Name;
 
-                    LeftJoin(item, sourceAsTable, membership, join_columns: joinItem.Columns, dac: dac, use_mapping: true);
+                    LeftJoin(item, sourceAsTable, membership, join_columns: joinItem.Columns, dac: dac, use_mapping: true, lvl: lvl + 1);
                 }
             }
         }
@@ -863,13 +864,14 @@ namespace Elvavo.RxEntityFramework
         {
             List<UpdateItemLog<T>> res = new List<UpdateItemLog<T>>();
 
-            var type = DbType;
             this.Dac = this.Dac == null ? this.CreateDac() : this.Dac;
 
             if (Dac is MySqlDac)
             {
                 DbType = DataBaseTypes.MySql;
             }
+
+            var type = DbType;
 
             Dac.ClearParameter();
             Dac.Command.CommandType = CommandType.Text;
@@ -1222,6 +1224,7 @@ namespace Elvavo.RxEntityFramework
                 }
 
                 this.SetItem(stateItem.ItemIdx, stateItem.Item);
+                EntityService.ModelRaiseEvent(stateItem.Item);
 
                 StateManagersItems.Remove(stateItem);
             }

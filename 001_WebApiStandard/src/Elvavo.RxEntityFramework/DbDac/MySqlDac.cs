@@ -214,10 +214,10 @@ namespace Elvavo.RxEntityFramework.DbDac
 
         public override void AttachParameters(IDbDataParameter[] parameters)
         {
-            SqlParameter[] ary = parameters.OfType<SqlParameter>().ToArray();
+            MySqlParameter[] ary = parameters.OfType<MySqlParameter>().ToArray();
             if (!(ary.Length == parameters.Length))
             {
-                throw new ArgumentException("All parameters must be of type SqlParameter.");
+                throw new ArgumentException("All parameters must be of type MySqlParameter.");
             }
             _AttachParameters(ary);
         }
@@ -517,11 +517,11 @@ namespace Elvavo.RxEntityFramework.DbDac
             }
         }
 
-        private void _AttachParameters(SqlParameter[] parameters)
+        private void _AttachParameters(MySqlParameter[] parameters)
         {
             try
             {
-                foreach (SqlParameter p in parameters)
+                foreach (MySqlParameter p in parameters)
                 {
                     if ((p.Direction == ParameterDirection.InputOutput) && (p.Value == null))
                     {

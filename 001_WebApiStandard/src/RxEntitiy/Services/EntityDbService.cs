@@ -31,9 +31,9 @@ namespace Elvavo.RxEntityFramework
         private int _top { get; set; } = 8192;
         private IEnumerable<PropertyInfo> Fields { get; set; } = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(x => !DataModelConverter.IgnoreList.Contains(x.Name) && x.GetMethod.IsVirtual.Equals(false)).ToList();
 
-        public List<EntityFilterInfo> Filters { get; set; }
+        public List<EntityFilterInfo> Filters { get; set; } = new List<EntityFilterInfo>();
         public List<EntityJoinInfo> ModelContainList { get; set; } = new List<EntityJoinInfo>();
-        public List<EntityFilterInfo> DbOrderBy { get; set; }
+        public List<EntityFilterInfo> DbOrderBy { get; set; } = new List<EntityFilterInfo>();
 
         public List<EntityFieldnfo> EntityFields { get; set; } = new List<EntityFieldnfo>();
 
@@ -274,7 +274,7 @@ namespace Elvavo.RxEntityFramework
                     {
                         var expString = member.ToString();
 
-                        var partName = expString.Substring(expString.IndexOf('.') + 1, expString.LastIndexOf('.') - 2);
+                        var partName = expString.Substring(expString.IndexOf('.') + 1, expString.LastIndexOf('.') - expString.IndexOf('.') - 1);
 
                         var entityMap = this.ModelContainList.Where(x => x.Property.Name.Equals(partName)).FirstOrDefault();
                         if(entityMap==null) entityMap = this.ModelContainList.Where(x => x.NameSpace != null && x.NameSpace.Equals(partName)).FirstOrDefault();
@@ -345,74 +345,10 @@ namespace Elvavo.RxEntityFramework
                         r = "%";
                     }
 
-                    if (filter.Property.PropertyType == typeof(bool?) || Type.GetTypeCode(filter.Property.PropertyType) == TypeCode.Boolean)
+                    _value = GetFilterValue(filter, filter.ParamA, l, r, ref _op);
+                    if (filter.FilterType == FilterTypes.Between)
                     {
-                        if (filter.ParamA == null) _value = "0";
-                        else
-                        {
-                            var val = (filter.ParamA.ToString().ToUpper() == "TRUE" ? 1 : 0);
-                            _value = string.Format("{0}", val);
-                        }
-                    }
-                    else if (filter.Property.PropertyType == typeof(DateTime?) || Type.GetTypeCode(filter.Property.PropertyType) == TypeCode.DateTime)
-                    {
-                        if (filter.ParamA is String s && s.StartsWith("sql:"))
-                        {
-                            _value = s.Replace("sql:", "");
-                            if (_value == "null") _op = " is ";
-                        }
-                        else if (filter.ParamA == null)
-                        {
-                            _value = "'1900-01-01 00:00:00'";
-                        }
-                        else if (filter.ParamA is DateTime dt)
-                        {
-                            _value = string.Format("'{0}'", dt.ToString("yyyy-MM-dd HH:mm:ss.fff"));
-                        }
-                        else if (filter.ParamA is string s2)
-                        {
-                            _value = string.Format("'{0}'", s2.Replace("'", "''"));
-                        }
-                        else
-                        {
-                            _value = "'1900-01-01 00:00:00'";
-                        }
-                    }
-                    else
-                    {
-                        if (filter.FilterType == FilterTypes.In || filter.FilterType == FilterTypes.nIn)
-                        {
-                            var list = (IEnumerable<string>)filter.ParamA;
-                            string values = string.Empty;
-                            if (list.Count() == 0)
-                            {
-                                _value = string.Format("(null)");
-                            }
-                            else
-                            {
-                                foreach (var item in list)
-                                {
-                                    if (values != string.Empty) values += ", ";
-
-                                    values += string.Format("'{0}'", item.Trim().Replace("'", "''"));
-                                }
-                                _value = string.Format("({0})", values);
-                            }
-                        }
-                        else if (filter.ParamA != null && Type.GetTypeCode(filter.ParamA.GetType()) == TypeCode.String)
-                        {
-                            string val = (string)filter.ParamA;
-                            if (!string.IsNullOrEmpty(val))
-                            {
-                                val = val.Replace("'", "''");
-                            }
-
-                            _value = IsNumericType(filter.Property.PropertyType) ? string.Format("{0}", filter.ParamA) : string.Format("'{1}{0}{2}'", val, l, r);
-                        }
-                        else
-                        {
-                            _value = IsNumericType(filter.Property.PropertyType) ? string.Format("{0}", filter.ParamA) : string.Format("'{1}{0}{2}'", filter.ParamA, l, r);
-                        }
+                        _value += " AND " + GetFilterValue(filter, filter.ParamB, l, r, ref _op);
                     }
 
                 }
@@ -463,6 +399,84 @@ namespace Elvavo.RxEntityFramework
             return sb.ToString();
         }
 
+
+        /// <summary>
+        /// 필터 값을 SQL 값으로 (Between 은 두 값 모두)
+        /// </summary>
+        private string GetFilterValue(EntityFilterInfo filter, object param, string l, string r, ref string _op)
+        {
+            string _value = string.Empty;
+            if (filter.Property.PropertyType == typeof(bool?) || Type.GetTypeCode(filter.Property.PropertyType) == TypeCode.Boolean)
+            {
+                if (param == null) _value = "0";
+                else
+                {
+                    var val = (param.ToString().ToUpper() == "TRUE" ? 1 : 0);
+                    _value = string.Format("{0}", val);
+                }
+            }
+            else if (filter.Property.PropertyType == typeof(DateTime?) || Type.GetTypeCode(filter.Property.PropertyType) == TypeCode.DateTime)
+            {
+                if (param is String s && s.StartsWith("sql:"))
+                {
+                    _value = s.Replace("sql:", "");
+                    if (_value == "null") _op = " is ";
+                }
+                else if (param == null)
+                {
+                    _value = "'1900-01-01 00:00:00'";
+                }
+                else if (param is DateTime dt)
+                {
+                    _value = string.Format("'{0}'", dt.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+                }
+                else if (param is string s2)
+                {
+                    _value = string.Format("'{0}'", s2.Replace("'", "''"));
+                }
+                else
+                {
+                    _value = "'1900-01-01 00:00:00'";
+                }
+            }
+            else
+            {
+                if (filter.FilterType == FilterTypes.In || filter.FilterType == FilterTypes.nIn)
+                {
+                    var list = (IEnumerable<string>)param;
+                    string values = string.Empty;
+                    if (list.Count() == 0)
+                    {
+                        _value = string.Format("(null)");
+                    }
+                    else
+                    {
+                        foreach (var item in list)
+                        {
+                            if (values != string.Empty) values += ", ";
+
+                            values += string.Format("'{0}'", item.Trim().Replace("'", "''"));
+                        }
+                        _value = string.Format("({0})", values);
+                    }
+                }
+                else if (param != null && Type.GetTypeCode(param.GetType()) == TypeCode.String)
+                {
+                    string val = (string)param;
+                    if (!string.IsNullOrEmpty(val))
+                    {
+                        val = val.Replace("'", "''");
+                    }
+
+                    _value = IsNumericType(filter.Property.PropertyType) ? string.Format("{0}", param) : string.Format("'{1}{0}{2}'", val, l, r);
+                }
+                else
+                {
+                    _value = IsNumericType(filter.Property.PropertyType) ? string.Format("{0}", param) : string.Format("'{1}{0}{2}'", param, l, r);
+                }
+            }
+            return _value;
+        }
 
         private string _getQuerySelect;
         private string _query_start;
@@ -700,6 +714,7 @@ namespace Elvavo.RxEntityFramework
                 foreach (var f in EntityCreateFields.ToList()) // Exclude identity fields
                 {
                     string _val = GetEntityDbValue(item, f, "Create");
+                    if (_val.ToLower() == "getdate()" && type == DataBaseTypes.MySql) _val = "now()";
                     if (passCnt2 > 0)
                     {
                         sbuilder.Append(", ");

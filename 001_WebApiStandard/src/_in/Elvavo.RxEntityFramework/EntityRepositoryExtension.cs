@@ -311,7 +311,7 @@ namespace Elvavo.RxEntityFramework {
                     return source;
                 }
 
-                var field = GetEntityField(propInfo);
+                var field = GetEntityField(endPath.Property, propInfo.Name);
                 source.LeftJoin(field, endPath.AsName, alias_path, join_columns, dac, true);
 
             }
