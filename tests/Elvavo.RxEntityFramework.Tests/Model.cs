@@ -91,6 +91,39 @@ namespace Elvavo.RxEntityFramework.Tests
     }
 
     /// <summary>
+    /// V2 query root: a joined customer with a join filter, and a property that is not a join
+    /// </summary>
+    [Table("Orders", Schema = "sales")]
+    public class SalesOrder : BaseEntity
+    {
+        public int Id { get; set; }
+        public int CustomerId { get; set; }
+        public decimal Amount { get; set; }
+        public DateTime? Shipped { get; set; }
+        public bool Paid { get; set; }
+        [EntityJoin(Mapping = new[] { "CustomerId = Id", "Region = Region" }, TargetFilter = "[AUTO].[Active] = 1")]
+        public Customer Customer { get; set; }
+        public Order Plain { get; set; }
+    }
+
+    /// <summary>
+    /// In-memory rows shaped as the database returns them
+    /// </summary>
+    public static class Rows
+    {
+        public static System.Data.DataRow Customer(int id, string name)
+        {
+            var table = new System.Data.DataTable();
+            table.Columns.Add("Id", typeof(int));
+            table.Columns.Add("Name", typeof(string));
+            table.Columns.Add("Level", typeof(int));
+            table.Columns.Add("Active", typeof(bool));
+            table.Columns.Add("Joined", typeof(DateTime));
+            return table.Rows.Add(id, name, 2, false, DBNull.Value);
+        }
+    }
+
+    /// <summary>
     /// The MariaDB test database (RXEF_MYSQL, set by .ci/mariadb.sh), laid anew for each test
     /// </summary>
     public static class Db

@@ -195,7 +195,7 @@ namespace Elvavo.RxControls.Data.Entity
                             }
                             else
                             {
-                                pi.SetValue(currentObject, 0);
+                                pi.SetValue(currentObject, Convert.ChangeType(0, pi.PropertyType));
                             }
                         }
                     }

@@ -139,18 +139,13 @@ namespace Elvavo.RxEntityFramework.V2.Query.Translation
 
         private string TranslateMemberValue(MemberExpression member)
         {
-            if (member.Expression != null && member.Expression.NodeType == ExpressionType.Parameter)
+            if (IsRootedAtParameter(member))
             {
                 if (member.Type == typeof(bool) || member.Type == typeof(bool?))
                 {
                     return "(" + ResolveMemberColumn(member) + " = " + CreateParameter(true) + ")";
                 }
 
-                return ResolveMemberColumn(member);
-            }
-
-            if (member.Expression != null && member.Expression.NodeType == ExpressionType.MemberAccess)
-            {
                 return ResolveMemberColumn(member);
             }
 
@@ -171,7 +166,7 @@ namespace Elvavo.RxEntityFramework.V2.Query.Translation
                 return null;
             }
 
-            if (member.Expression.NodeType == ExpressionType.Parameter || member.Expression.NodeType == ExpressionType.MemberAccess)
+            if (IsRootedAtParameter(member))
             {
                 return ResolveMemberColumn(member);
             }
@@ -243,6 +238,19 @@ namespace Elvavo.RxEntityFramework.V2.Query.Translation
             int index = _parameters.Count;
             _parameters.Add(value);
             return "@p" + index;
+        }
+
+        /// <summary>
+        /// True when the member chain starts at the lambda parameter (a column), not at a captured value
+        /// </summary>
+        private static bool IsRootedAtParameter(Expression expression)
+        {
+            while (ExpressionPathHelper.StripConvert(expression) is MemberExpression member)
+            {
+                expression = member.Expression;
+            }
+
+            return expression != null && ExpressionPathHelper.StripConvert(expression).NodeType == ExpressionType.Parameter;
         }
 
         private static bool IsNullConstant(Expression expression)
