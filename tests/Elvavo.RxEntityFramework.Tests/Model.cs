@@ -107,6 +107,28 @@ namespace Elvavo.RxEntityFramework.Tests
     }
 
     /// <summary>
+    /// Column attributes: a view to read from, a read-only column, columns kept out of insert or update, db values
+    /// </summary>
+    [Table("Account"), EntityViewTable("v_account")]
+    public class Account : BaseEntity
+    {
+        string note; string owner; string code; DateTime? touched;
+
+        [Key]
+        public int Id { get; set; }
+        [System.ComponentModel.ReadOnly(true)]
+        public string Total { get; set; }
+        [DbApplyAction(IsNew = false)]
+        public string Note { get => note; set { note = value; OnPropertyChanged(); } }
+        [DbApplyAction(IsUpdate = false)]
+        public string Owner { get => owner; set { owner = value; OnPropertyChanged(); } }
+        [DbValue("none", ApplyOption = DbValueAttribute.ApplyOptions.NullOrEmpty)]
+        public string Code { get => code; set { code = value; OnPropertyChanged(); } }
+        [DbValue("getdate()", IsNew = false, IsUpdate = true)]
+        public DateTime? Touched { get => touched; set { touched = value; OnPropertyChanged(); } }
+    }
+
+    /// <summary>
     /// In-memory rows shaped as the database returns them
     /// </summary>
     public static class Rows

@@ -51,6 +51,28 @@ namespace Elvavo.RxEntityFramework.Tests
         }
 
         [Fact]
+        public void Column_attributes_shape_reads_inserts_and_updates()
+        {
+            var repo = new EntityRepository<Account>();
+            var item = repo.NewItem();
+            item.Id = 4;
+            item.Note = "n";
+            item.Owner = "o";
+
+            Assert.Contains("FROM v_account as [P0] with (nolock)", repo.EntityDbService.GetQuerySelect(DataBaseTypes.MsSql));
+            Assert.Equal("INSERT INTO [Account]  ([Id], [Owner], [Code], [Touched]) VALUES(4, 'o', 'none', null);", repo.EntityDbService.GetInsertQuery(item, DataBaseTypes.MsSql));
+
+            var row = new System.Data.DataTable();
+            row.Columns.Add("Id", typeof(int));
+            var loaded = Elvavo.RxControls.Data.DataModelConverter.ToModel<Account>(row.Rows.Add(4));
+            repo.EntityService.ModelRaiseEvent(loaded);
+            loaded.Note = "x";
+            loaded.Owner = "y";
+            Assert.Equal("UPDATE [P0] SET [P0].[Note] = 'x' ,  [P0].[Touched] = getdate() FROM [Account] as [P0] WHERE [P0].[Id] = 4;",
+                repo.EntityDbService.GetUpdateQuery(loaded, DataBaseTypes.MsSql));
+        }
+
+        [Fact]
         public async Task SetFromProcedure_runs_the_callers_command_on_a_new_SqlDac()
         {
             string cs = "Server=tcp:localhost,1;Database=rx;User Id=sa;Password=x;Encrypt=false;Connect Timeout=2;ConnectRetryCount=0";
