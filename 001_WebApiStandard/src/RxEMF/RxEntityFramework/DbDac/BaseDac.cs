@@ -238,10 +238,12 @@ namespace Elvavo.RxEntityFramework.DbDac
             }
         }
 
-        protected void _EntityPropDataBinder(EntityJoinInfo join, object item, DataRow row)
+        /// <summary>
+        /// Walks join.MemberPath from item_value: returns the joined property, item_value becomes its owner
+        /// </summary>
+        private static PropertyInfo _JoinTargetProperty(EntityJoinInfo join, ref object item_value)
         {
             PropertyInfo pi = null;
-            object item_value = item;
             foreach (string mem in join.MemberPath)
             {
                 if (pi == null)
@@ -254,6 +256,13 @@ namespace Elvavo.RxEntityFramework.DbDac
                     pi = item_value.GetType().GetProperty(mem);
                 }
             }
+            return pi;
+        }
+
+        protected void _EntityPropDataBinder(EntityJoinInfo join, object item, DataRow row)
+        {
+            object item_value = item;
+            PropertyInfo pi = _JoinTargetProperty(join, ref item_value);
 
             var obj = DataModelConverter.ToModel(pi.PropertyType, row, join.AsName);
             pi.SetValue(item_value, obj);
@@ -261,20 +270,8 @@ namespace Elvavo.RxEntityFramework.DbDac
 
         protected void _EntityPropDataBinder(EntityJoinInfo join, object item, DbDataReader rdr, List<string> rdr_columns)
         {
-            PropertyInfo pi = null;
             object item_value = item;
-            foreach (string mem in join.MemberPath)
-            {
-                if (pi == null)
-                {
-                    pi = item_value.GetType().GetProperty(mem);
-                }
-                else
-                {
-                    item_value = pi.GetValue(item_value);
-                    pi = item_value.GetType().GetProperty(mem);
-                }
-            }
+            PropertyInfo pi = _JoinTargetProperty(join, ref item_value);
 
             // 檢查屬性是否為 List<> 類型
             if (pi.PropertyType.IsGenericType && pi.PropertyType.GetGenericTypeDefinition() == typeof(List<>))
