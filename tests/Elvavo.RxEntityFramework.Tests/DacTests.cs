@@ -62,11 +62,13 @@ namespace Elvavo.RxEntityFramework.Tests
             dac.CommandText = "DELETE FROM Customer WHERE Id = 1";
             dac.ExecuteNonQuery();
             dac.RollBack();
+            Assert.False(dac.IsBeginTran());
 
             dac.BeginTran();
             dac.CommandText = "DELETE FROM Customer WHERE Id = 2";
             dac.ExecuteNonQuery();
             dac.Commit();
+            Assert.False(dac.IsBeginTran());
 
             Assert.Equal("Alice,Carol", Db.Scalar("SELECT GROUP_CONCAT(Name ORDER BY Id) FROM Customer"));
             Assert.True(new MySqlDac { ConnectionString = Db.ConnectionString }.ConnectionTest());

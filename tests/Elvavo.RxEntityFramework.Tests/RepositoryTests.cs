@@ -160,6 +160,7 @@ namespace Elvavo.RxEntityFramework.Tests
             var dave = repo.NewItem();
             dave.Name = "Dave";
             repo.Add(dave);
+            repo.Remove(repo.Single(x => x.Name == "Alice"));
 
             repo.Dac.BeginTran();
             repo.Save();
@@ -167,6 +168,8 @@ namespace Elvavo.RxEntityFramework.Tests
             repo.RevertItemStateManager();
 
             Assert.Equal(3L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM Customer")));
+            Assert.Equal(new[] { "Alice", "Bob", "Carol", "Dave" }, repo.Select(x => x.Name));
+            Assert.True(repo[0].__IsRemove);
             var bobBack = repo.Single(x => x.Name == "Bob");
             Assert.Equal(9, bobBack.Level);
             Assert.True(bobBack.__IsUpdate);
@@ -177,7 +180,7 @@ namespace Elvavo.RxEntityFramework.Tests
             repo.CloseItemStateManager();
             repo.Save();
             Assert.Equal("Bobby 9", Db.Scalar("SELECT CONCAT(Name, ' ', Level) FROM Customer WHERE Id = 2"));
-            Assert.Equal(4L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM Customer")));
+            Assert.Equal("Bobby,Carol,Dave", Db.Scalar("SELECT GROUP_CONCAT(Name ORDER BY Id) FROM Customer"));
         }
     }
 }

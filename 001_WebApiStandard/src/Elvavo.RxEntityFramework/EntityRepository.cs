@@ -1223,7 +1223,10 @@ namespace Elvavo.RxEntityFramework
                         continue;
                 }
 
-                this.SetItem(stateItem.ItemIdx, stateItem.Item);
+                if (stateItem.Action == "DELETE-BEFORE")
+                    this.InsertItem(stateItem.ItemIdx, stateItem.Item);
+                else
+                    this.SetItem(stateItem.ItemIdx, stateItem.Item);
                 EntityService.ModelRaiseEvent(stateItem.Item);
 
                 StateManagersItems.Remove(stateItem);

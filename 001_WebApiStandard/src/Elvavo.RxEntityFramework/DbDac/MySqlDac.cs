@@ -399,6 +399,7 @@ namespace Elvavo.RxEntityFramework.DbDac
                 _tranConnection = false;
             }
             _tranConnection = false;
+            _tran = null;
         }
         private MySqlTransaction _Tran
         {
