@@ -86,6 +86,7 @@ namespace Elvavo.RxEntityFramework.Tests
         {
             Assert.Equal("ddaf35a193617abacc417349ae20413112e6fa4e89a97ea20a9eeee64b55d39a2192992a274fc1a836ba3c23a3feebbd454d4423643ce80e2a9ac94fa54ca49f",
                 Encrypt.EncryptSHA512("abc"));
+            Assert.NotEqual(Encrypt.EncryptSHA512("가"), Encrypt.EncryptSHA512("나"));
 
             dynamic first = Table().AsDynamicEnumerable().First();
             Assert.Equal("a", (string)first.Name);
@@ -109,6 +110,10 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.NotSame(entity, clone);
             Assert.Equal((3, "c", true, "Name"), (clone.Id, clone.Name, clone.__IsUpdate, clone.__UpdateFields.Single()));
             Assert.NotNull(clone.__objectStateEntry);
+
+            entity.Orders = new List<Order> { new Order { Amount = 5m, Customer = entity } };
+            clone = entity.CloneJson();
+            Assert.Same(clone, clone.Orders.Single().Customer);
         }
 
         [Fact]

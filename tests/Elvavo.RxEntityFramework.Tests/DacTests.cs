@@ -38,13 +38,28 @@ namespace Elvavo.RxEntityFramework.Tests
             var set = await dac.ExecuteDataset();
             Assert.Same(set, fired);
             Assert.Equal(2, set.Tables.Count);
+            dac.CommandText = "SELECT Level FROM Customer WHERE Level > @min ORDER BY Id";
+            dac.AddParameter("@min", 0);
             var table = await dac.ExecuteDataTable();
             Assert.Equal(new object[] { 5, 5, 3 }, table.Rows.Cast<DataRow>().Select(r => r["Level"]));
 
-            dac.CommandText = "SELECT * FROM Customer ORDER BY Id";
+            dac.CommandText = "SELECT * FROM Customer WHERE Id > @min ORDER BY Id";
+            dac.AddParameter("@min", 0);
             var models = await dac.ExecuteModels<Customer>();
             Assert.Equal(new[] { "Alice", "Bob", "Carol" }, models.Select(x => x.Name));
             Assert.IsType<Customer>(models[0].__objectStateEntry);
+        }
+
+        [Fact]
+        public async Task Reader_read_without_an_entity_db_service()
+        {
+            dac.CommandText = "SELECT * FROM Customer WHERE Level > @min ORDER BY Id";
+            dac.AddParameter("@min", 1);
+            var list = await dac.ExecuteReaderEntityModels(new Elvavo.RxControls.Data.Entity.EntityService<Customer>());
+            Assert.Equal(new[] { "Bob", "Carol" }, list.Select(x => x.Name));
+
+            dac.AddParameter("@min", 2);
+            Assert.Equal(3, Convert.ToInt32(dac.ExecuteScalar()));
         }
 
         [Fact]

@@ -27,6 +27,7 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.Equal("Bob,Carol", await Names(r => r.SetFilter(x => x.Name, FilterTypes.Like, "o")));
             Assert.Equal("Alice", await Names(r => r.SetFilter(x => x.Name, FilterTypes.aLike, "Al")));
             Assert.Equal("Carol", await Names(r => r.SetFilter(x => x.Name, FilterTypes.bLike, "ol")));
+            Assert.Equal("Alice", await Names(r => r.SetFilter(x => x.Name, FilterTypes.nLike, "o")));
             Assert.Equal("Alice,Carol", await Names(r => r.SetFilter(x => x.Name, FilterTypes.In, new List<string> { "Alice", "Carol" })));
             Assert.Equal("Bob", await Names(r => r.SetFilter(x => x.Name, FilterTypes.nIn, new List<string> { "Alice", "Carol" })));
             Assert.Equal("", await Names(r => r.SetFilter(x => x.Name, FilterTypes.In, new List<string>())));

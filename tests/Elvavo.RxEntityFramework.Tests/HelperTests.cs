@@ -74,6 +74,8 @@ namespace Elvavo.RxEntityFramework.Tests
 
             Assert.Equal("many", EntityHelper.ParserEvaluate("if({Count} > 3) many else few", row));
             Assert.Equal("[few] / inner", EntityHelper.ParserEvaluate("[if({Count} < 3) many else few] / if({Child.Text} == \"inner\") inner else outer", row));
+            Assert.Equal("pie", EntityHelper.ParserEvaluate("if({Text} == \"Apple pie\") pie else other", row));
+            Assert.Equal("none", EntityHelper.ParserEvaluate("if({Child.Child.Text} != \"\") some else none", row));
             Assert.Throws<ArgumentException>(() => EntityHelper.ParserEvaluate("if(nonsense) a else b", row));
             Assert.Throws<Exception>(() => EntityHelper.ParserEvaluate("if({Count} > 1) a", row));
         }
@@ -100,6 +102,14 @@ namespace Elvavo.RxEntityFramework.Tests
         {
             Assert.Equal(new[] { "Id", "Name", "Level", "Active", "Joined", "CreatedAt", "Orders" },
                 EntityHelper.GetEntityFields("Customer.Name", typeof(Order)).Select(x => x.ColumnName));
+            // a loaded assembly whose types cannot all be listed, then one loaded after it
+            Type Emit(string name, bool create)
+            {
+                var type = System.Reflection.Emit.AssemblyBuilder.DefineDynamicAssembly(new System.Reflection.AssemblyName(name), System.Reflection.Emit.AssemblyBuilderAccess.Run).DefineDynamicModule(name).DefineType(name);
+                return create ? type.CreateType() : null;
+            }
+            Emit("Half", false);
+            Assert.Same(Emit("Whole", true), EntityHelper.GetTypeFromFullName("Whole"));
             Assert.Equal(typeof(Order), EntityHelper.GetTypeFromFullName(typeof(Order).FullName));
             Assert.Single(EntityHelper.GetEntityFields("Customer.Name", typeof(Order).FullName).Where(x => x.EntityJoinItems.Count > 0));
 

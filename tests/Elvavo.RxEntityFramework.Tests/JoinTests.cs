@@ -49,6 +49,11 @@ namespace Elvavo.RxEntityFramework.Tests
             lines.DefaultDataReadType = DataReadTypes.DataReader;
             Assert.Equal("Alice", (await lines.GetOnlyItemsAsync()).Single(x => x.Product == "ink").Order.Customer.Name);
 
+            lines.SetInclude(x => x.Order);
+            lines.SetInclude(x => x.Order.Customer);
+            lines.SetInclude(x => x.Order.Customer, "Orders");
+            Assert.Equal(1, (await lines.GetOnlyItemsAsync()).Single(x => x.Product == "pen").Order.Customer.Orders.First().CustomerId);
+
             lines.SetInclude(x => x.Order.Customer); // its parent is not included: nothing is joined
             Assert.Null((await lines.GetOnlyItemsAsync()).First().Order);
         }

@@ -33,6 +33,9 @@ namespace Elvavo.RxEntityFramework.Tests
                 + " AND ((([P1].[Name] LIKE @p2) OR ([P1].[Name] LIKE @p3)) OR ([P1].[Name] LIKE @p4))"
                 + " AND ((((CAST([P0].[Shipped] AS DATE) = @p5) AND ([P0].[Paid] = @p6)) AND [P1].[Joined] IS NOT NULL) AND ([P0].[Amount] <= @p7))"
                 + " AND (([P1].[Level] >= @p8) AND ([P1].[Level] <= @p9))", sql.Replace("\r", ""));
+
+            DateTime? none = null;
+            Assert.EndsWith("WHERE [P0].[Shipped] IS NULL", EntityContext.For<SalesOrder>().Select(dac).Where(x => x.Shipped == none).ToSql());
         }
 
         [Fact]

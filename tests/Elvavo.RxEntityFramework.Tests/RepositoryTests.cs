@@ -89,6 +89,12 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.Equal(RxEntityChangeType.Insert, log.Single().SaveType);
             Assert.Same(dave, log.Single().Item);
             Assert.Equal(1L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM Customer WHERE Name = 'Dave' AND CreatedAt IS NOT NULL")));
+
+            dave.Name = @"mysql: C:\temp\";
+            repo.Save();
+            Assert.Equal(@"mysql: C:\temp\", Db.Scalar("SELECT Name FROM Customer WHERE Id = 4"));
+            repo.SetFilter(x => x.Name, FilterTypes.Equle, dave.Name);
+            Assert.Equal(4, repo.GetOnlyItems().Single().Id);
         }
 
         [Fact]
@@ -128,7 +134,7 @@ namespace Elvavo.RxEntityFramework.Tests
             var repo = Db.Repo<Customer>();
 
             var eve = repo.NewItem();
-            eve.Name = "Eve";
+            eve.Name = @"Eve C:\temp\";
             var inserted = await repo.OnlyEntityInsert(eve);
             Assert.Equal(4, inserted.Id);
 

@@ -399,6 +399,8 @@ namespace Elvavo.RxEntityFramework.DbDac
                 _tranConnection = false;
             }
             _tranConnection = false;
+            _cmd.Transaction = null;
+            if (_tran != null) _tran.Dispose();
             _tran = null;
         }
         private MySqlTransaction _Tran
@@ -504,6 +506,7 @@ namespace Elvavo.RxEntityFramework.DbDac
                     using (DataSet ds = new DataSet())
                     {
                         da.Fill(ds);
+                        _cmd.Parameters.Clear();
                         return ds;
                     }
                 }

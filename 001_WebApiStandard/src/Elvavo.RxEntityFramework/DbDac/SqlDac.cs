@@ -220,6 +220,7 @@ namespace Elvavo.RxEntityFramework.DbDac
                 {
                     da.Fill(ds);
                 }
+                _cmd.Parameters.Clear();
             }
             finally
             {
@@ -295,6 +296,8 @@ namespace Elvavo.RxEntityFramework.DbDac
                 Close();
             }
             _tranConnection = false;
+            _cmd.Transaction = null;
+            if (_tran != null) _tran.Dispose();
             _tran = null;
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using System.Reflection;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Runtime.InteropServices;
@@ -78,6 +79,7 @@ namespace Elvavo.RxEntityFramework
 
         private void RefreshTableName(DataBaseTypes type)
         {
+            this.DbType = type;
             if (type == DataBaseTypes.MySql)
             {
                 var table_name = (!string.IsNullOrEmpty(TableSchema) ? string.Format("`{0}`.", TableSchema) : string.Empty);
@@ -331,7 +333,7 @@ namespace Elvavo.RxEntityFramework
 
                     var l = string.Empty;
                     var r = string.Empty;
-                    if (filter.FilterType == FilterTypes.Like)
+                    if (filter.FilterType == FilterTypes.Like || filter.FilterType == FilterTypes.nLike)
                     {
                         l = "%";
                         r = "%";
@@ -432,7 +434,7 @@ namespace Elvavo.RxEntityFramework
                 }
                 else if (param is string s2)
                 {
-                    _value = string.Format("'{0}'", s2.Replace("'", "''"));
+                    _value = string.Format("'{0}'", EscapeQueryText(s2));
                 }
                 else
                 {
@@ -455,7 +457,7 @@ namespace Elvavo.RxEntityFramework
                         {
                             if (values != string.Empty) values += ", ";
 
-                            values += string.Format("'{0}'", item.Trim().Replace("'", "''"));
+                            values += string.Format("'{0}'", EscapeQueryText(item.Trim()));
                         }
                         _value = string.Format("({0})", values);
                     }
@@ -465,10 +467,10 @@ namespace Elvavo.RxEntityFramework
                     string val = (string)param;
                     if (!string.IsNullOrEmpty(val))
                     {
-                        val = val.Replace("'", "''");
+                        val = EscapeQueryText(val);
                     }
 
-                    _value = IsNumericType(filter.Property.PropertyType) ? string.Format("{0}", param) : string.Format("'{1}{0}{2}'", val, l, r);
+                    _value = IsNumericType(filter.Property.PropertyType) ? decimal.Parse((string)param, NumberStyles.Float, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) : string.Format("'{1}{0}{2}'", val, l, r);
                 }
                 else
                 {
@@ -786,7 +788,7 @@ namespace Elvavo.RxEntityFramework
                 }
                 else if (_match.ApplyOption == DbValueAttribute.ApplyOptions.NullOrEmpty)
                 {
-                    var s = GetQueryValue(_match.Value, field.Property.PropertyType);
+                    var s = GetQueryValue(_match.Value, field.Property.PropertyType, true);
 
                     return s;
                 }
@@ -833,8 +835,9 @@ namespace Elvavo.RxEntityFramework
                 case FilterTypes.Like:
                 case FilterTypes.bLike:
                 case FilterTypes.aLike:
-                case FilterTypes.nLike:
                     return " LIKE ";
+                case FilterTypes.nLike:
+                    return " NOT LIKE ";
                 case FilterTypes.Between:
                     return " BETWEEN ";
                 case FilterTypes.ndOver:
@@ -855,10 +858,10 @@ namespace Elvavo.RxEntityFramework
                     return " = ";
             }
         }
-        private string GetQueryValue(object value, Type type)
+        private string GetQueryValue(object value, Type type, bool isDbValue = false)
         {
             if (value == null) return "null";
-            if (value is string s && s.IndexOf("sql:") > -1)
+            if (isDbValue && value is string s && s.IndexOf("sql:") > -1)
             {
                 return s.Substring(s.IndexOf("sql:") + 4);
             }
@@ -882,8 +885,16 @@ namespace Elvavo.RxEntityFramework
             }
             else
             {
-                return string.Format("'{0}'", value.ToString().Replace("'", "''"));
+                return string.Format("'{0}'", EscapeQueryText(value.ToString()));
             }
+        }
+        /// <summary>
+        /// 문자열 값 이스케이프 (MySql 은 역슬래시도 이스케이프 문자)
+        /// </summary>
+        private string EscapeQueryText(string text)
+        {
+            if (this.DbType == DataBaseTypes.MySql) text = text.Replace("\\", "\\\\");
+            return text.Replace("'", "''");
         }
 
         private string ConvertToFeildAssignmentQuery(EntityFieldnfo field, object item, DataBaseTypes type, string asTable = null)

@@ -398,7 +398,7 @@ namespace Elvavo.RxEntityFramework {
                     return source;
                 }
 
-                var field = GetEntityField(lambdaPaths[0], path);
+                var field = GetEntityField(endPath.Property, path);
                 source.LeftJoin(field, endPath.AsName, alias_path, join_columns, null, true);
             }
 

@@ -220,7 +220,7 @@ namespace Elvavo.RxControls.Data.Entity
         {
             try
             {
-                var result = AppDomain.CurrentDomain.GetAssemblies().Where(x => !x.FullName.Contains("Telerik.")).SelectMany(t => t.GetTypes()).Where(t => t.IsClass && t.FullName == full).FirstOrDefault();
+                var result = AppDomain.CurrentDomain.GetAssemblies().Where(x => !x.FullName.Contains("Telerik.")).SelectMany(t => { try { return t.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null).ToArray(); } }).Where(t => t.IsClass && t.FullName == full).FirstOrDefault();
                 return result;
             }catch(Exception ex)
             {
@@ -670,7 +670,7 @@ namespace Elvavo.RxControls.Data.Entity
         private static bool EvaluateCondition(string condition)
         {
             // 정규식을 사용하여 조건식을 분석
-            var match = Regex.Match(condition, @"^([A-Za-z0-9_.()]+)\s*([=!><]+)\s*""?([^""]*)""?$");
+            var match = Regex.Match(condition, @"^(.*?)\s*([=!><]+)\s*""?([^""]*)""?$");
             if (!match.Success) throw new ArgumentException("Invalid condition: " + condition);
 
             string left = match.Groups[1].Value;  // 조건식의 왼쪽 값

@@ -197,7 +197,7 @@ namespace Elvavo.RxEntityFramework.DbDac
                     }
 
                     T item = DataModelConverter.ToModel<T>(reader, columns, EntityHelper._GetTargetField(typeof(T)));
-                    var keyString = dbs.GetKeyColumnsValueToString(item, DataBaseTypes.MySql);
+                    var keyString = dbs != null ? dbs.GetKeyColumnsValueToString(item, DataBaseTypes.MySql) : count.ToString();
 
                     var isAdd = true;
                     if (dict.Any(x => x.Key == keyString))
@@ -224,6 +224,7 @@ namespace Elvavo.RxEntityFramework.DbDac
                         result.Add(item);
                     }
                 }
+                _cmd.Parameters.Clear();
                 return result;
             }
             catch (Exception ex)

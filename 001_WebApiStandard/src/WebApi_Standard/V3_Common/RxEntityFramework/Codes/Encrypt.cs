@@ -18,7 +18,7 @@ namespace RxEntityFramework.DbDac
         public static string EncryptSHA512(string Data)
         {
             var sha512 = new SHA512Managed();
-            byte[] sha512Bytes = sha512.ComputeHash(Encoding.ASCII.GetBytes(Data));
+            byte[] sha512Bytes = sha512.ComputeHash(Encoding.UTF8.GetBytes(Data));
             StringBuilder sb = new StringBuilder();
             foreach (byte b in sha512Bytes)
                 sb.AppendFormat("{0:x2}", b);

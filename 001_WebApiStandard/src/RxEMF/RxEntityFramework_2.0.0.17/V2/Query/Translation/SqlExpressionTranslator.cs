@@ -253,10 +253,10 @@ namespace Elvavo.RxEntityFramework.V2.Query.Translation
             return expression != null && ExpressionPathHelper.StripConvert(expression).NodeType == ExpressionType.Parameter;
         }
 
-        private static bool IsNullConstant(Expression expression)
+        private bool IsNullConstant(Expression expression)
         {
             expression = ExpressionPathHelper.StripConvert(expression);
-            return expression is ConstantExpression && ((ConstantExpression)expression).Value == null;
+            return (expression is ConstantExpression || (expression is MemberExpression && !IsRootedAtParameter(expression))) && GetValue(expression) == null;
         }
 
         private static string TranslateOperator(ExpressionType type)

@@ -28,7 +28,7 @@ namespace Elvavo.RxControls.Data.Entity
                 PreserveReferencesHandling = PreserveReferencesHandling.Objects,
                 ReferenceLoopHandling = ReferenceLoopHandling.Serialize,
             };
-            var deserializeObject = JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(source), settings);
+            var deserializeObject = JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(source, settings), settings);
             return deserializeObject;
         }
     }
