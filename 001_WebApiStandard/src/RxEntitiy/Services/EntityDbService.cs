@@ -101,8 +101,6 @@ namespace Elvavo.RxEntityFramework
         {
             RefreshTableName(type);
 
-            this.DbType = type;
-
             #region query generator
             string query_start = string.Empty;
             var query_where = string.Empty;
