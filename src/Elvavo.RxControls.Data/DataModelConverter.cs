@@ -84,9 +84,9 @@ namespace Elvavo.RxControls.Data
 
             if (t.GetProperty("__objectStateEntry") != null)
             {
-                PropertyInfo pp__objectStateEntry = t.GetProperty("__objectStateEntry");
-                object __objectStateEntry = Activator.CreateInstance(typeof(T));
-                pp__objectStateEntry.SetValue(instance, __objectStateEntry, null);
+                PropertyInfo stateEntryProperty = t.GetProperty("__objectStateEntry");
+                object stateEntry = Activator.CreateInstance(typeof(T));
+                stateEntryProperty.SetValue(instance, stateEntry, null);
 
                 // Set the properties.
                 foreach (PropertyInfo oProp in t.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
@@ -99,7 +99,7 @@ namespace Elvavo.RxControls.Data
                     {
                         continue;
                     }
-                    oProp.SetValue(__objectStateEntry, t.GetProperty(oProp.Name).GetValue(instance, null), null);
+                    oProp.SetValue(stateEntry, t.GetProperty(oProp.Name).GetValue(instance, null), null);
                 }
             }
 
@@ -162,9 +162,9 @@ namespace Elvavo.RxControls.Data
 
             if (t.GetProperty("__objectStateEntry") != null)
             {
-                PropertyInfo pp__objectStateEntry = t.GetProperty("__objectStateEntry");
-                object __objectStateEntry = Activator.CreateInstance(typeof(T));
-                pp__objectStateEntry.SetValue(instance, __objectStateEntry, null);
+                PropertyInfo stateEntryProperty = t.GetProperty("__objectStateEntry");
+                object stateEntry = Activator.CreateInstance(typeof(T));
+                stateEntryProperty.SetValue(instance, stateEntry, null);
 
                 // Set the properties.
                 foreach (PropertyInfo oProp in t.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
@@ -177,7 +177,7 @@ namespace Elvavo.RxControls.Data
                     {
                         continue;
                     }
-                    oProp.SetValue(__objectStateEntry, t.GetProperty(oProp.Name).GetValue(instance, null), null);
+                    oProp.SetValue(stateEntry, t.GetProperty(oProp.Name).GetValue(instance, null), null);
                 }
             }
             return (T)instance;
@@ -242,9 +242,9 @@ namespace Elvavo.RxControls.Data
 
             if (type.GetProperty("__objectStateEntry") != null)
             {
-                PropertyInfo pp__objectStateEntry = type.GetProperty("__objectStateEntry");
-                object __objectStateEntry = Activator.CreateInstance(type);
-                pp__objectStateEntry.SetValue(instance, __objectStateEntry, null);
+                PropertyInfo stateEntryProperty = type.GetProperty("__objectStateEntry");
+                object stateEntry = Activator.CreateInstance(type);
+                stateEntryProperty.SetValue(instance, stateEntry, null);
 
                 // Set the properties.
                 foreach (PropertyInfo oProp in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
@@ -257,7 +257,7 @@ namespace Elvavo.RxControls.Data
                     {
                         continue;
                     }
-                    oProp.SetValue(__objectStateEntry, type.GetProperty(oProp.Name).GetValue(instance, null), null);
+                    oProp.SetValue(stateEntry, type.GetProperty(oProp.Name).GetValue(instance, null), null);
                 }
             }
 
@@ -322,9 +322,9 @@ namespace Elvavo.RxControls.Data
 
             if (type.GetProperty("__objectStateEntry") != null)
             {
-                PropertyInfo pp__objectStateEntry = type.GetProperty("__objectStateEntry");
-                object __objectStateEntry = Activator.CreateInstance(type);
-                pp__objectStateEntry.SetValue(instance, __objectStateEntry, null);
+                PropertyInfo stateEntryProperty = type.GetProperty("__objectStateEntry");
+                object stateEntry = Activator.CreateInstance(type);
+                stateEntryProperty.SetValue(instance, stateEntry, null);
 
                 // Set the properties.
                 foreach (PropertyInfo oProp in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
@@ -337,7 +337,7 @@ namespace Elvavo.RxControls.Data
                     {
                         continue;
                     }
-                    oProp.SetValue(__objectStateEntry, type.GetProperty(oProp.Name).GetValue(instance, null), null);
+                    oProp.SetValue(stateEntry, type.GetProperty(oProp.Name).GetValue(instance, null), null);
                 }
             }
 

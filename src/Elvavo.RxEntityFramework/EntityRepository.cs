@@ -569,9 +569,9 @@ namespace Elvavo.RxEntityFramework
             foreach (var item in joinItem.Mapping)
             {
                 string sourceColumn = item.Split('=').First().Trim();
-                string tagertColumn = item.Split('=').Last().Trim();
+                string targetColumn = item.Split('=').Last().Trim();
 
-                entityMapItems.Add(new EntityMap { SourceColumn = sourceColumn, TargetColumn = tagertColumn, FilterType= FilterTypes.Equle });
+                entityMapItems.Add(new EntityMap { SourceColumn = sourceColumn, TargetColumn = targetColumn, FilterType= FilterTypes.Equle });
             }
 
             var info = new EntityJoinInfo
@@ -656,19 +656,19 @@ namespace Elvavo.RxEntityFramework
 
             if (prop.PropertyType.IsGenericList())
             {
-                var mythat = DataModelConverter.CreateGeneric(typeof(EntityDbService<>), prop.PropertyType.GetTypeInfo().GenericTypeArguments[0]);
+                var dbService = DataModelConverter.CreateGeneric(typeof(EntityDbService<>), prop.PropertyType.GetTypeInfo().GenericTypeArguments[0]);
 
-                var mm = mythat.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
+                var method = dbService.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
 
-                eps = (List<EntityFieldnfo>)mm?.Invoke(mythat, null);
+                eps = (List<EntityFieldnfo>)method?.Invoke(dbService, null);
             }
             else
             {
-                var mythat = DataModelConverter.CreateGeneric(typeof(EntityDbService<>), prop.PropertyType);
+                var dbService = DataModelConverter.CreateGeneric(typeof(EntityDbService<>), prop.PropertyType);
 
-                var mm = mythat.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
+                var method = dbService.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
 
-                eps = (List<EntityFieldnfo>)mm?.Invoke(mythat, null);
+                eps = (List<EntityFieldnfo>)method?.Invoke(dbService, null);
 
             }
 
@@ -794,15 +794,15 @@ namespace Elvavo.RxEntityFramework
         {
             T foundItem = default(T);
 
-            var updatableKeyFiLists = EntityDbService.EntityKeyFields.ToList();
+            var keyFields = EntityDbService.EntityKeyFields.ToList();
 
-            foreach (var oldUser in Items.ToList())
+            foreach (var oldItem in Items.ToList())
             {
                 bool isFound = false;
 
-                foreach (var updateField in updatableKeyFiLists)
+                foreach (var keyField in keyFields)
                 {
-                    isFound = updateField.Property.GetValue(oldUser).Equals(updateField.Property.GetValue(newItem));
+                    isFound = keyField.Property.GetValue(oldItem).Equals(keyField.Property.GetValue(newItem));
                     if (!isFound)
                     {
                         break;
@@ -811,7 +811,7 @@ namespace Elvavo.RxEntityFramework
 
                 if (isFound)
                 {
-                    foundItem = oldUser;
+                    foundItem = oldItem;
                     break;
                 }
             }

@@ -290,9 +290,9 @@ namespace Elvavo.RxEntityFramework {
 
             if (list.Length != 2) throw new InvalidDataException();
 
-            var lambdaPaths = GetLambaPathProps(list[1], source.EntityType);
-            var alias_path = GetLambaPathString(list[1]);
-            var member_target_path = GetLambaPathString(list[1], true);
+            var lambdaPaths = GetLambdaPathProps(list[1], source.EntityType);
+            var alias_path = GetLambdaPathString(list[1]);
+            var member_target_path = GetLambdaPathString(list[1], true);
 
 
             if (lambdaPaths.Count == 1) {
@@ -337,9 +337,9 @@ namespace Elvavo.RxEntityFramework {
 
             if (list.Length != 2) throw new InvalidDataException();
 
-            var lambdaPaths = GetLambaPathProps(list[1], source.EntityType);
-            var alias_path = GetLambaPathString(list[1]);
-            var member_target_path = GetLambaPathString(list[1], true);
+            var lambdaPaths = GetLambdaPathProps(list[1], source.EntityType);
+            var alias_path = GetLambdaPathString(list[1]);
+            var member_target_path = GetLambdaPathString(list[1], true);
 
 
             if (lambdaPaths.Count == 1) {
@@ -357,9 +357,9 @@ namespace Elvavo.RxEntityFramework {
                     return source;
                 }
 
-                string test_target_prop_name = propInfo.Name;
+                string target_prop_name = propInfo.Name;
                 List<EntityFieldnfo> efields = GetEntityFields(endPath.Property);
-                EntityFieldnfo field = efields.Where(x => x.ColumnName == test_target_prop_name).FirstOrDefault();
+                EntityFieldnfo field = efields.Where(x => x.ColumnName == target_prop_name).FirstOrDefault();
                 source.LeftJoin(field, endPath.AsName, alias_path, join_columns, dac, mapping);
             }
 
@@ -380,9 +380,9 @@ namespace Elvavo.RxEntityFramework {
             if (list.Length != 2) throw new InvalidDataException();
 
             var dotsPath = list[1] + "." + path;
-            var lambdaPaths = GetLambaPathProps(dotsPath, source.EntityType);
-            var alias_path = GetLambaPathString(dotsPath);
-            var member_target_path = GetLambaPathString(dotsPath, true);
+            var lambdaPaths = GetLambdaPathProps(dotsPath, source.EntityType);
+            var alias_path = GetLambdaPathString(dotsPath);
+            var member_target_path = GetLambdaPathString(dotsPath, true);
 
             if (lambdaPaths.Count == 1) {
 
@@ -411,16 +411,16 @@ namespace Elvavo.RxEntityFramework {
             List<EntityFieldnfo> fields = null;
 
             if (prop.PropertyType.IsGenericList()) {
-                var ty = typeof(EntityDbService<>);
-                var tm = ty.CreateGeneric(prop.PropertyType.GetTypeInfo().GenericTypeArguments[0]);
-                var method = tm.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
-                fields = (List<EntityFieldnfo>)method?.Invoke(tm, null);
+                var serviceType = typeof(EntityDbService<>);
+                var dbService = serviceType.CreateGeneric(prop.PropertyType.GetTypeInfo().GenericTypeArguments[0]);
+                var method = dbService.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
+                fields = (List<EntityFieldnfo>)method?.Invoke(dbService, null);
             }
             else {
-                var ty = typeof(EntityDbService<>);
-                var tm = ty.CreateGeneric(prop.PropertyType);
-                var method = tm.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
-                fields = (List<EntityFieldnfo>)method?.Invoke(tm, null);
+                var serviceType = typeof(EntityDbService<>);
+                var dbService = serviceType.CreateGeneric(prop.PropertyType);
+                var method = dbService.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
+                fields = (List<EntityFieldnfo>)method?.Invoke(dbService, null);
             }
 
             return fields;
@@ -447,9 +447,9 @@ namespace Elvavo.RxEntityFramework {
         }
 
         /// <summary>
-        /// EntityRepository GetLambaPaths ( for the Left Join Clause )
+        /// EntityRepository GetLambdaPaths ( for the Left Join Clause )
         /// </summary>
-        private static List<PropertyInfo> GetLambaPathProps(string lambdaStrings, Type rootType) {
+        private static List<PropertyInfo> GetLambdaPathProps(string lambdaStrings, Type rootType) {
 
             lambdaStrings = lambdaStrings.Replace(".get_Item(0)", string.Empty);
             var list = lambdaStrings.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
@@ -460,11 +460,11 @@ namespace Elvavo.RxEntityFramework {
 
             foreach (var path in lambdaPaths) {
                 if (rootType.IsGenericList()) {
-                    var ty = typeof(EntityDbService<>);
-                    var tm = ty.CreateGeneric(rootType.GetTypeInfo().GenericTypeArguments[0]);
+                    var serviceType = typeof(EntityDbService<>);
+                    var dbService = serviceType.CreateGeneric(rootType.GetTypeInfo().GenericTypeArguments[0]);
 
-                    var method = tm.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
-                    var fields = (List<EntityFieldnfo>)method?.Invoke(tm, null);
+                    var method = dbService.GetType().GetMethods().Where(x => x.Name.Contains("EntityAllFields")).FirstOrDefault();
+                    var fields = (List<EntityFieldnfo>)method?.Invoke(dbService, null);
                     var matchedProp = fields.Where(x => x.Property.Name == path).FirstOrDefault().Property;
 
                     rtn.Add(matchedProp);
@@ -481,9 +481,9 @@ namespace Elvavo.RxEntityFramework {
         }
 
         /// <summary>
-        /// EntityRepository GetLambaPaths ( for the Left Join Clause )
+        /// EntityRepository GetLambdaPaths ( for the Left Join Clause )
         /// </summary>
-        private static String GetLambaPathString(string lambdaStrings, bool isTargetPath = false) {
+        private static String GetLambdaPathString(string lambdaStrings, bool isTargetPath = false) {
 
             var list = lambdaStrings.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
             var lambdaPaths = list.ToList();

@@ -175,16 +175,16 @@ namespace Elvavo.RxEntityFramework.DbDac
             Dictionary<string, T> dict = new Dictionary<string, T>();
             List<string> columns = new List<string>();
             int count = 0;
-            var _cmd = Command;
+            var command = Command;
             try
             {
-                if (_cmd.Connection.State == ConnectionState.Closed)
+                if (command.Connection.State == ConnectionState.Closed)
                 {
                     Open();
                     autoConnection = true;
                 }
 
-                reader = _cmd.ExecuteReader();
+                reader = command.ExecuteReader();
 
                 while (reader.Read())
                 {
@@ -224,7 +224,7 @@ namespace Elvavo.RxEntityFramework.DbDac
                         result.Add(item);
                     }
                 }
-                _cmd.Parameters.Clear();
+                command.Parameters.Clear();
                 return result;
             }
             catch (Exception ex)
@@ -278,15 +278,15 @@ namespace Elvavo.RxEntityFramework.DbDac
             if (pi.PropertyType.IsGenericType && pi.PropertyType.GetGenericTypeDefinition() == typeof(List<>))
             {
                 Type listT = pi.PropertyType.GetGenericArguments()[0];
-                var dr = (System.Collections.IList)pi.GetValue(item_value);
-                if (dr == null)
+                var list = (System.Collections.IList)pi.GetValue(item_value);
+                if (list == null)
                 {
-                    dr = (System.Collections.IList)Activator.CreateInstance(pi.PropertyType);
-                    pi.SetValue(item_value, dr);
+                    list = (System.Collections.IList)Activator.CreateInstance(pi.PropertyType);
+                    pi.SetValue(item_value, list);
                 }
 
                 var value = DataModelConverter.ToModel(listT, rdr, join.AsName, rdr_columns, EntityHelper._GetTargetField(listT));
-                dr.Add(value);
+                list.Add(value);
             }
             else
             {

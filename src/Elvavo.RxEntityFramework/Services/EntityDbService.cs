@@ -489,7 +489,7 @@ namespace Elvavo.RxEntityFramework
 
             foreach (var item_key in this.EntityKeyFields)
             {
-                query_where = IsEmptyOrAnd(query_where) + ConvertToFeildAssignmentQuery(item_key, item, type, TableAsName);
+                query_where = IsEmptyOrAnd(query_where) + ConvertToFieldAssignmentQuery(item_key, item, type, TableAsName);
             }
 
             var query_end = query_start + query_where + ";";
@@ -501,7 +501,7 @@ namespace Elvavo.RxEntityFramework
             string query_where = "";
             foreach (var item_key in this.EntityKeyFields)
             {
-                query_where += ConvertToFeildAssignmentQuery(item_key, item, type, TableAsName);
+                query_where += ConvertToFieldAssignmentQuery(item_key, item, type, TableAsName);
             }
             return query_where;
         }
@@ -542,12 +542,12 @@ namespace Elvavo.RxEntityFramework
                     _query_value = "0";
                 }
 
-                query_assignment = IsEmptyOrComma(query_assignment) + ConvertToFeildAssignmentQueryWithDbValue(f, _query_value, type, TableAsName);
+                query_assignment = IsEmptyOrComma(query_assignment) + ConvertToFieldAssignmentQueryWithDbValue(f, _query_value, type, TableAsName);
             }
 
             foreach (var f in this.EntityKeyFields)
             {
-                query_where = IsEmptyOrAnd(query_where) + ConvertToFeildAssignmentQuery(f, item, type, TableAsName);
+                query_where = IsEmptyOrAnd(query_where) + ConvertToFieldAssignmentQuery(f, item, type, TableAsName);
             }
 
 
@@ -644,16 +644,16 @@ namespace Elvavo.RxEntityFramework
                     {
                         if (type == DataBaseTypes.MySql)
                         {
-                            sq_assignment = IsEmptyOrAnd(sq_assignment) + ConvertToFeildAssignmentQueryWithDbValue(f, "LAST_INSERT_ID()", type, TableAsName);
+                            sq_assignment = IsEmptyOrAnd(sq_assignment) + ConvertToFieldAssignmentQueryWithDbValue(f, "LAST_INSERT_ID()", type, TableAsName);
                         }
                         else
                         {
-                            sq_assignment = IsEmptyOrAnd(sq_assignment) + ConvertToFeildAssignmentQueryWithDbValue(f, "SCOPE_IDENTITY()", type, TableAsName);
+                            sq_assignment = IsEmptyOrAnd(sq_assignment) + ConvertToFieldAssignmentQueryWithDbValue(f, "SCOPE_IDENTITY()", type, TableAsName);
                         }
                     }
                     else
                     {
-                        sq_assignment = IsEmptyOrAnd(sq_assignment) + ConvertToFeildAssignmentQuery(f, item, type, TableAsName);
+                        sq_assignment = IsEmptyOrAnd(sq_assignment) + ConvertToFieldAssignmentQuery(f, item, type, TableAsName);
                     }
                 }
 
@@ -745,7 +745,7 @@ namespace Elvavo.RxEntityFramework
 
             foreach (var f in this.EntityKeyFields)
             {
-                query_where = IsEmptyOrAnd(query_where) + ConvertToFeildAssignmentQuery(f, item, type, TableAsName);
+                query_where = IsEmptyOrAnd(query_where) + ConvertToFieldAssignmentQuery(f, item, type, TableAsName);
             }
 
             if (type == DataBaseTypes.MySql)
@@ -895,7 +895,7 @@ namespace Elvavo.RxEntityFramework
             return text.Replace("'", "''");
         }
 
-        private string ConvertToFeildAssignmentQuery(EntityFieldnfo field, object item, DataBaseTypes type, string asTable = null)
+        private string ConvertToFieldAssignmentQuery(EntityFieldnfo field, object item, DataBaseTypes type, string asTable = null)
         {
             if (asTable == null)
             {
@@ -922,7 +922,7 @@ namespace Elvavo.RxEntityFramework
         }
 
 
-        private string ConvertToFeildAssignmentQueryWithDbValue(EntityFieldnfo field, string dbValue, DataBaseTypes type, string asTable = null)
+        private string ConvertToFieldAssignmentQueryWithDbValue(EntityFieldnfo field, string dbValue, DataBaseTypes type, string asTable = null)
         {
             if (asTable == null)
             {
@@ -949,7 +949,7 @@ namespace Elvavo.RxEntityFramework
             }
         }
 
-        private string IsEmtpyToAppend(string str, string append)
+        private string IsEmptyToAppend(string str, string append)
         {
             var sb = new StringBuilder(str);
             if (string.IsNullOrEmpty(str)) return string.Empty;
@@ -961,12 +961,12 @@ namespace Elvavo.RxEntityFramework
 
         private string IsEmptyOrAnd(string str)
         {
-            return IsEmtpyToAppend(str, " AND ");
+            return IsEmptyToAppend(str, " AND ");
         }
 
         private string IsEmptyOrComma(string str)
         {
-            return IsEmtpyToAppend(str, ", ");
+            return IsEmptyToAppend(str, ", ");
         }
     }
 }

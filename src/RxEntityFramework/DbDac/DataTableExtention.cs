@@ -21,9 +21,9 @@ namespace RxEntityFramework.DbDac
             }
             public override bool TryGetMember(System.Dynamic.GetMemberBinder binder, out object result)
             {
-                var trj = _row.Table.Columns.Contains(binder.Name);
-                result = trj ? _row[binder.Name] : null;
-                return trj;
+                var hasColumn = _row.Table.Columns.Contains(binder.Name);
+                result = hasColumn ? _row[binder.Name] : null;
+                return hasColumn;
             }
         }
     }
