@@ -32,15 +32,6 @@ namespace Elvavo.RxControls.Data
         {
             object instance = Activator.CreateInstance(typeof(T));
             Type t = instance.GetType();
-            BaseEntity ee = null;
-            try
-            {
-                ee = (BaseEntity)instance;
-            }
-            catch (Exception ex)
-            {
-                String msg = ex.Message;
-            }
 
             // Set the properties.
             foreach (PropertyInfo oProp in t.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
@@ -111,16 +102,6 @@ namespace Elvavo.RxControls.Data
             object instance = Activator.CreateInstance(typeof(T));
             Type t = instance.GetType();
 
-            BaseEntity ee = null;
-            try
-            {
-                ee = (BaseEntity)instance;
-            }
-            catch (Exception ex)
-            {
-                String msg = ex.Message;
-            }
-
             // Set the properties.
             foreach (PropertyInfo oProp in props)
             {
@@ -186,16 +167,6 @@ namespace Elvavo.RxControls.Data
         public static object ToModel(Type type, DataRow data, string asName = null)
         {
             object instance = Activator.CreateInstance(type);
-
-            BaseEntity ee = null;
-            try
-            {
-                ee = (BaseEntity)instance;
-            }
-            catch (Exception ex)
-            {
-                String msg = ex.Message;
-            }
 
             // Set the properties.
             foreach (PropertyInfo oProp in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.SetProperty))
@@ -267,16 +238,6 @@ namespace Elvavo.RxControls.Data
         public static object ToModel(Type type, DbDataReader rdr, string asName, List<string> rdr_columns, PropertyInfo[] props)
         {
             object instance = Activator.CreateInstance(type);
-
-            BaseEntity ee = null;
-            try
-            {
-                ee = (BaseEntity)instance;
-            }
-            catch (Exception ex)
-            {
-                String msg = ex.Message;
-            }
 
             // Set the properties.
             foreach (PropertyInfo oProp in props)

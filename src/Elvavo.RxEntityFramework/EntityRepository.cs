@@ -245,7 +245,7 @@ namespace Elvavo.RxEntityFramework
 
         public EntityRepository()
         {
-            this.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler((object s, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) =>
+            this.CollectionChanged += (s, e) =>
             {
                 if (e.Action == NotifyCollectionChangedAction.Add)
                 {
@@ -254,7 +254,7 @@ namespace Elvavo.RxEntityFramework
                         T model = (T)item;
                         if (!model.IsEventHandlerRegistered2<T>(new Action<T>(EntityService.ModelRaiseEvent)))
                         {
-                            EntityService.ModelRaiseEvent((T)item);
+                            EntityService.ModelRaiseEvent(model);
                         }
                     }
                 }
@@ -266,7 +266,7 @@ namespace Elvavo.RxEntityFramework
                         model.__IsRemove = true;
                     }
                 }
-            });
+            };
 
             EntityDbService.Filters = Filters;
             EntityDbService.DbOrderBy = DbOrderBy;
@@ -279,7 +279,6 @@ namespace Elvavo.RxEntityFramework
 
             EntityService.ModelRaiseEvent(item);
 
-            var yy = item.IsEventHandlerRegistered2<T>(new Action<T>(EntityService.ModelRaiseEvent));
             return item;
         }
 
@@ -882,17 +881,13 @@ namespace Elvavo.RxEntityFramework
                 {
                     if (this.IsOnItemStateManager)
                     {
-                        var ItemCopy = EntityStateManagerItem.CloneJson(item);
-                        var StateCopy = EntityStateManagerItem.CloneJson((T)item.__objectStateEntry);
-
                         StateManagersItems.Add(
                             new EntityStateManagerItem<T>
                             {
                                 Action = "UPDATE-BEFORE",
                                 Date = DateTime.Now,
-                                Item = ItemCopy,
-
-                                __StateItem = StateCopy,
+                                Item = EntityStateManagerItem.CloneJson(item),
+                                __StateItem = EntityStateManagerItem.CloneJson((T)item.__objectStateEntry),
                                 ItemIdx = this.IndexOf(item),Remark = "Entity-Repository-SaveChange"
                             });
                     }
@@ -1041,7 +1036,6 @@ namespace Elvavo.RxEntityFramework
         /// </summary>
         public async Task<T> OnlyEntityInsertOrUpdate(T item, BaseDac dac = null)
         {
-            var type = DbType;
             if (dac == null)
             {
                 dac = this.Dac;
@@ -1288,7 +1282,7 @@ namespace Elvavo.RxEntityFramework
         /// </summary>
         public object Clone()
         {
-            return (EntityRepository<T>)this.MemberwiseClone();
+            return this.MemberwiseClone();
         }
 
         #endregion

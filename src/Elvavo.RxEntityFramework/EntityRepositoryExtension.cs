@@ -128,8 +128,6 @@ namespace Elvavo.RxEntityFramework {
             , Expression<Func<TSource, TKey>> propertyLambda, string customFilter)
             where TSource : BaseEntity, new() {
 
-            Type type = typeof(TSource);
-
             MemberExpression member = propertyLambda.Body as MemberExpression;
             PropertyInfo propInfo = member.Member as PropertyInfo;
 
@@ -146,8 +144,6 @@ namespace Elvavo.RxEntityFramework {
         public static EntityRepository<TSource> SetOrderby<TSource, TKey>(this EntityRepository<TSource> source
             , Expression<Func<TSource, TKey>> propertyLambda)
             where TSource : BaseEntity, new() {
-
-            Type type = typeof(TSource);
 
             MemberExpression member = propertyLambda.Body as MemberExpression;
             PropertyInfo propInfo = member.Member as PropertyInfo;
@@ -169,8 +165,6 @@ namespace Elvavo.RxEntityFramework {
             , BaseDac dac)
             where TSource : BaseEntity, new() {
 
-            Type type = typeof(TSource);
-
             MemberExpression member = propertyLambda.Body as MemberExpression;
             PropertyInfo propInfo = member.Member as PropertyInfo;
 
@@ -190,8 +184,6 @@ namespace Elvavo.RxEntityFramework {
             , Expression<Func<TSource, TKey>> propertyLambda)
             where TSource : BaseEntity, new() {
             try {
-
-                Type type = typeof(TSource);
 
                 MemberExpression member = propertyLambda.Body as MemberExpression;
                 PropertyInfo propInfo = member.Member as PropertyInfo;
@@ -218,8 +210,6 @@ namespace Elvavo.RxEntityFramework {
             where TSource : BaseEntity, new() {
             try {
 
-                Type type = typeof(TSource);
-
                 MemberExpression member = propertyLambda.Body as MemberExpression;
                 PropertyInfo propInfo = member.Member as PropertyInfo;
 
@@ -245,8 +235,6 @@ namespace Elvavo.RxEntityFramework {
             , string joinTableAsName = null
             , string targetFilter = null
             ) where TSource : BaseEntity, new() {
-
-            Type type = typeof(TSource);
 
             MemberExpression member = propertyLambda.Body as MemberExpression;
             PropertyInfo propInfo = member.Member as PropertyInfo;
@@ -280,8 +268,6 @@ namespace Elvavo.RxEntityFramework {
             , Expression<Func<TSource, TKey>> propertyLambda, string[] join_columns = null
             , BaseDac dac = null
             ) where TSource : BaseEntity, new() {
-
-            Type type = typeof(TSource);
 
             MemberExpression member = propertyLambda.Body as MemberExpression;
             PropertyInfo propInfo = member.Member as PropertyInfo;
@@ -328,8 +314,6 @@ namespace Elvavo.RxEntityFramework {
             , string[] join_columns = null
             ) where TSource : BaseEntity, new() {
 
-            Type type = typeof(TSource);
-
             MemberExpression member = propertyLambda.Body as MemberExpression;
             PropertyInfo propInfo = member.Member as PropertyInfo;
 
@@ -373,7 +357,6 @@ namespace Elvavo.RxEntityFramework {
             , Expression<Func<TSource, TKey>> propertyLambda, string path, string[] join_columns = null
             ) where TSource : BaseEntity, new() {
 
-            Type type = typeof(TSource);
             MemberExpression member = propertyLambda.Body as MemberExpression;
             PropertyInfo propInfo = member.Member as PropertyInfo;
             var list = propertyLambda.ToString().Split(new string[] { "=>" }, StringSplitOptions.RemoveEmptyEntries);

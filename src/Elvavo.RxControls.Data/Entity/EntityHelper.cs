@@ -158,9 +158,8 @@ namespace Elvavo.RxControls.Data.Entity
             foreach (var p in props)
             {
 
-                var value = currentObject = type.GetProperty(p).GetValue(currentObject);
+                currentObject = type.GetProperty(p).GetValue(currentObject);
                 type = type.GetProperty(p).PropertyType;
-                currentObject = value;
                 if (currentObject == null) return;
             }
 

@@ -168,7 +168,6 @@ namespace Elvavo.RxEntityFramework.DbDac
         }
         protected async Task<List<T>> _ExecuteReaderEntityModels<T>(IEntityDataService<T> eds, EntityDbService<T> dbs = null) where T : BaseEntity
         {
-            await Task.Delay(0);
             DbDataReader reader = null;
             bool autoConnection = false;
             List<T> result = new List<T>();

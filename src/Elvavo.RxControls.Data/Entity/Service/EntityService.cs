@@ -10,21 +10,19 @@ namespace Elvavo.RxControls.Data.Entity
     {
         public void ModelRaiseEvent(T item)
         {
-            var model = item;
             item.PropertyChanged += (s, e) =>
             {
                 if(IgnoreList.Contains(e.PropertyName)) return;
                 var oldItem = item.GetType().GetProperty("__objectStateEntry").GetValue(item);
-                var newItem = item;
 
                 if (oldItem == null)
                 {
-                    newItem.__IsNew = true;
+                    item.__IsNew = true;
                     return;
                 }
                 List<string> updatedFields = new List<string>();
-                model.__IsUpdate = !PublicInstancePropertiesEqual(oldItem, newItem, ref updatedFields);
-                model.__UpdateFields = updatedFields;
+                item.__IsUpdate = !PublicInstancePropertiesEqual(oldItem, item, ref updatedFields);
+                item.__UpdateFields = updatedFields;
             };
         }
     }
