@@ -563,28 +563,28 @@ namespace Elvavo.RxControls.Data.Entity
         /// <returns>조건식이 선택된 템플릿으로 대체된 문자열</returns>
         public static string ParserEvaluate(string template, object rowData)
         {
-            // 1. 템플릿을 분석하여 조건식을 추출
+            // 템플릿을 분석하여 조건식을 추출
             var match = ParseTemplate(template);
 
-            // 2. 추출된 조건식을 순차적으로 처리하여 템플릿을 평가
+            // 추출된 조건식을 순차적으로 처리하여 템플릿을 평가
             foreach (var (fullMatch, condition, trueTemplate, falseTemplate) in match)
             {
-                // 2-1. 조건식을 평가하기 전에 플레이스홀더를 실제 데이터로 대체
+                // 조건식을 평가하기 전에 플레이스홀더를 실제 데이터로 대체
                 string evaluatableCondition = ReplacePlaceholders(condition, rowData);
                 Console.WriteLine("Condition Before Evaluation: " + evaluatableCondition);
 
-                // 2-2. 대체된 조건식을 평가하여 참/거짓 여부 확인
+                // 대체된 조건식을 평가하여 참/거짓 여부 확인
                 string selectedTemplate = EvaluateCondition(evaluatableCondition)
                     ? trueTemplate  // 참이면 참값 템플릿 사용
                     : falseTemplate; // 거짓이면 거짓값 템플릿 사용
 
-                // 2-3. 원본 템플릿의 해당 조건식을 선택된 템플릿으로 대체
+                // 원본 템플릿의 해당 조건식을 선택된 템플릿으로 대체
                 template = template.Replace(fullMatch, selectedTemplate);
             }
             return template;
         }
 
-        // 3. 템플릿 문자열을 분석하여 if-else 조건식과 그 조건, 참/거짓 값을 추출
+        // 템플릿 문자열을 분석하여 if-else 조건식과 그 조건, 참/거짓 값을 추출
         private static List<(string fullMatch, string condition, string trueTemplate, string falseTemplate)> ParseTemplate(string template)
         {
             // 추출된 조건식의 정보를 저장하는 리스트
@@ -621,7 +621,7 @@ namespace Elvavo.RxControls.Data.Entity
             return matches;
         }
 
-        // 4. 조건문의 끝 부분을 찾기 위한 함수
+        // 조건문의 끝 부분을 찾기 위한 함수
         private static int FindMatchingParenthesis(string template, int startIndex)
         {
             int depth = 0;
@@ -634,7 +634,7 @@ namespace Elvavo.RxControls.Data.Entity
             return -1; // 조건식의 끝을 찾지 못한 경우
         }
 
-        // 5. "else" 뒤에 나오는 거짓 템플릿을 추출하는 함수
+        // "else" 뒤에 나오는 거짓 템플릿을 추출하는 함수
         private static string ExtractFalseTemplate(string template, int elseIndex)
         {
             int elseEnd = elseIndex + 4;
@@ -644,7 +644,7 @@ namespace Elvavo.RxControls.Data.Entity
             return template.Substring(elseEnd, nextIfIndex - elseEnd).Trim();
         }
 
-        // 6. 조건식 내 플레이스홀더를 실제 값으로 대체하는 함수
+        // 조건식 내 플레이스홀더를 실제 값으로 대체하는 함수
         private static string ReplacePlaceholders(string condition, object rowData)
         {
             var matches = Regex.Matches(condition, @"\{([A-Za-z0-9_.()]+)\}");
@@ -657,7 +657,7 @@ namespace Elvavo.RxControls.Data.Entity
                 // GetPropValue는 주어진 객체에서 속성 값을 가져오는 함수
                 object propertyValue = EntityHelper.GetPropValue(rowData, propertyPath);
 
-                // 7. 대체할 값이 있으면 그 값을 가져오고, 없으면 빈 문자열로 대체
+                // 대체할 값이 있으면 그 값을 가져오고, 없으면 빈 문자열로 대체
                 string replacementValue = propertyValue?.ToString() ?? string.Empty;
                 condition = condition.Replace(placeholder, replacementValue);
             }
@@ -665,7 +665,7 @@ namespace Elvavo.RxControls.Data.Entity
             return condition;
         }
 
-        // 8. 조건식 평가 함수: 조건식을 처리하고 그 결과(참/거짓)를 반환
+        // 조건식 평가 함수: 조건식을 처리하고 그 결과(참/거짓)를 반환
         private static bool EvaluateCondition(string condition)
         {
             // 정규식을 사용하여 조건식을 분석
@@ -676,7 +676,7 @@ namespace Elvavo.RxControls.Data.Entity
             string op = match.Groups[2].Value;    // 비교 연산자
             string right = match.Groups[3].Value; // 조건식의 오른쪽 값
 
-            // 9. 조건식을 처리하여 비교 연산을 수행
+            // 조건식을 처리하여 비교 연산을 수행
             switch (op)
             {
                 case "==":

@@ -99,7 +99,7 @@ namespace Elvavo.RxEntityFramework.DbDac
         public abstract int ExecuteNonQuery();
 
         /// <summary>
-        ///  1.执行命令
+        /// 执行命令
         /// </summary>
         /// <returns>影响的结果</returns>
         public abstract Task<int> ExecuteNonQueryAsync();
@@ -109,7 +109,7 @@ namespace Elvavo.RxEntityFramework.DbDac
         /// <returns>影响的结果</returns>
         public abstract object ExecuteScalar();
         /// <summary>
-        /// 1.执行单条语句
+        /// 执行单条语句
         /// </summary>
         /// <returns>影响的结果</returns>
         public abstract Task<object> ExecuteScalarAsync();
@@ -119,7 +119,7 @@ namespace Elvavo.RxEntityFramework.DbDac
         /// <returns>Dataset集</returns>
         public abstract Task<DataSet> ExecuteDataset();
         /// <summary>
-        /// 1.执行读取DataTable结果集
+        /// 执行读取DataTable结果集
         /// </summary>
         public abstract Task<DataTable> ExecuteDataTable();
         #endregion
