@@ -1276,7 +1276,7 @@ namespace Elvavo.RxEntityFramework
         #endregion
         bool disposedValue = false;
 
-        #region "Closable"
+        #region "Cloneable"
         /// <summary>
         /// Creates a shallow copy of the repository.
         /// </summary>

@@ -160,42 +160,42 @@ namespace Elvavo.RxEntityFramework
                 var pl = 0;
                 foreach (var m in item.EntityMapItems)
                 {
-                    var _map_filter_and_key1 = string.Empty;
-                    var _map_filter_and_key2 = string.Empty;
+                    var _map_source = string.Empty;
+                    var _map_target = string.Empty;
                     if (m.SourceColumn.IndexOf('.') != -1)
                     {
-                        _map_filter_and_key1 = string.Format(" {0} {1} ", m.SourceColumn, ConvertToOperator(m.FilterType));
+                        _map_source = string.Format(" {0} {1} ", m.SourceColumn, ConvertToOperator(m.FilterType));
                     }
                     else
                     {
                         if (this.DbType == DataBaseTypes.MySql)
                         {
-                            _map_filter_and_key1 = string.Format(" `{0}`.`{1}` {2}", _sourceAsName, m.SourceColumn, ConvertToOperator(m.FilterType));
+                            _map_source = string.Format(" `{0}`.`{1}` {2}", _sourceAsName, m.SourceColumn, ConvertToOperator(m.FilterType));
                         }
                         else
                         {
-                            _map_filter_and_key1 = string.Format(" [{0}].[{1}] {2}", _sourceAsName, m.SourceColumn, ConvertToOperator(m.FilterType));
+                            _map_source = string.Format(" [{0}].[{1}] {2}", _sourceAsName, m.SourceColumn, ConvertToOperator(m.FilterType));
                         }
                     }
                     if (m.TargetColumn.IndexOf('.') != -1)
                     {
-                        _map_filter_and_key2 = string.Format(" {0} ", m.TargetColumn);
+                        _map_target = string.Format(" {0} ", m.TargetColumn);
                     }
                     else
                     {
                         if (this.DbType == DataBaseTypes.MySql)
                         {
-                            _map_filter_and_key2 = string.Format(" `{0}`.`{1}` ", item.AsName, m.TargetColumn);
+                            _map_target = string.Format(" `{0}`.`{1}` ", item.AsName, m.TargetColumn);
                         }
                         else
                         {
-                            _map_filter_and_key2 = string.Format(" [{0}].[{1}] ", item.AsName, m.TargetColumn);
+                            _map_target = string.Format(" [{0}].[{1}] ", item.AsName, m.TargetColumn);
                         }
 
                     }
 
                     if (pl > 0) query_join += " and ";
-                    query_join += _map_filter_and_key1 + _map_filter_and_key2;
+                    query_join += _map_source + _map_target;
                     pl++;
                 }
 
@@ -589,23 +589,23 @@ namespace Elvavo.RxEntityFramework
                 }
                 if (_query_columns.IsNullOrEmpty())
                 {
-                    var _passCnt = 0;
+                    var columnCount = 0;
                     var sbRes = new StringBuilder();
                     foreach (var f in EntityCreateFields.ToList())
                     {
                         string _val = type == DataBaseTypes.MsSql ? string.Format("[{0}]", f.ColumnName) : string.Format("{0}", f.ColumnName);
 
-                        if (_passCnt > 0)
+                        if (columnCount > 0)
                         {
                             sbRes.Append(", ");
                         }
                         sbRes.Append(_val);
-                        _passCnt++;
+                        columnCount++;
                     }
                     _query_columns = sbRes.ToString();
                 }
 
-                int passCnt2 = 0;
+                int valueCount = 0;
                 System.Text.StringBuilder sbuilder = new System.Text.StringBuilder();
                 foreach (var f in EntityCreateFields.ToList()) // Exclude identity fields
                 {
@@ -622,12 +622,12 @@ namespace Elvavo.RxEntityFramework
                     {
                         _query_value = "0";
                     }
-                    if (passCnt2 > 0)
+                    if (valueCount > 0)
                     {
                         sbuilder.Append(", ");
                     }
                     sbuilder.Append(_query_value);
-                    passCnt2++;
+                    valueCount++;
                 }
                 query_values = sbuilder.ToString();
 
@@ -685,7 +685,7 @@ namespace Elvavo.RxEntityFramework
                 }
                 if (_query_columns.IsNullOrEmpty())
                 {
-                    var _passCnt = 0;
+                    var columnCount = 0;
                     var sbRes = new StringBuilder();
                     foreach (var f in EntityCreateFields.ToList())
                     {
@@ -699,28 +699,28 @@ namespace Elvavo.RxEntityFramework
                             _val = string.Format("[{0}]", f.ColumnName);
                         }
 
-                        if (_passCnt > 0)
+                        if (columnCount > 0)
                         {
                             sbRes.Append(", ");
                         }
                         sbRes.Append(_val);
-                        _passCnt++;
+                        columnCount++;
                     }
                     _query_columns = sbRes.ToString();
                 }
                 string _query_values = string.Empty;
-                int passCnt2 = 0;
+                int valueCount = 0;
                 var sbuilder = new StringBuilder();
                 foreach (var f in EntityCreateFields.ToList()) // Exclude identity fields
                 {
                     string _val = GetEntityDbValue(item, f, "Create");
                     if (_val.ToLower() == "getdate()" && type == DataBaseTypes.MySql) _val = "now()";
-                    if (passCnt2 > 0)
+                    if (valueCount > 0)
                     {
                         sbuilder.Append(", ");
                     }
                     sbuilder.Append(_val);
-                    passCnt2++;
+                    valueCount++;
                 }
                 _query_values = sbuilder.ToString();
                 _query = string.Format("{0} ({1}) VALUES({2});", _query_start, _query_columns, _query_values);
