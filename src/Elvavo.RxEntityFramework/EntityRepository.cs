@@ -410,14 +410,14 @@ namespace Elvavo.RxEntityFramework
             {
                 return new DbDac.SqlDac
                 {
-                    ConnectionString = Dac.ConnectionString
+                    ConnectionString = Dac?.ConnectionString
                 };
             }
             else
             {
                 return new DbDac.MySqlDac
                 {
-                    ConnectionString = Dac.ConnectionString
+                    ConnectionString = Dac?.ConnectionString
                 };
             }
         }

@@ -414,7 +414,7 @@ namespace Elvavo.RxEntityFramework {
         /// </summary>
         public static EntityFieldnfo GetEntityField(PropertyInfo prop) {
 
-            var fields = GetEntityFields(prop);
+            var fields = prop.ReflectedType.GetEntityFieldInfo(true);
             var propField = fields.Where(x => x.Property == prop).FirstOrDefault();
             return propField;
         }

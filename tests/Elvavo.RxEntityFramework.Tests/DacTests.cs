@@ -22,6 +22,13 @@ namespace Elvavo.RxEntityFramework.Tests
             dac.AddParameter("@name", "Bob");
             Assert.Equal(2, Convert.ToInt32(dac.ExecuteScalar()));
 
+            dac.CommandText = "INSERT INTO Missing VALUES (@name)";
+            dac.AddParameter("@name", "Bob");
+            Assert.Throws<Exception>(() => dac.ExecuteNonQuery());
+            dac.CommandText = "SELECT Id FROM Customer WHERE Name = @name";
+            dac.AddParameter("@name", "Bob");
+            Assert.Equal(2, Convert.ToInt32(dac.ExecuteScalar()));
+
             dac.CommandText = "UPDATE Customer SET Level = @level WHERE Level < @max";
             dac.AddParameter(new MySqlParameter("@level", 5));
             dac.AttachParameters(new IDbDataParameter[] { new MySqlParameter("@max", 3) });
@@ -80,6 +87,7 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.False(dac.IsBeginTran());
 
             dac.BeginTran();
+            Assert.True(dac.ConnectionTest());
             dac.CommandText = "DELETE FROM Customer WHERE Id = 2";
             dac.ExecuteNonQuery();
             dac.Commit();

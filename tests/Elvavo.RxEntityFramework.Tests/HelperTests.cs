@@ -112,6 +112,8 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.Same(Emit("Whole", true), EntityHelper.GetTypeFromFullName("Whole"));
             Assert.Equal(typeof(Order), EntityHelper.GetTypeFromFullName(typeof(Order).FullName));
             Assert.Single(EntityHelper.GetEntityFields("Customer.Name", typeof(Order).FullName).Where(x => x.EntityJoinItems.Count > 0));
+            var customer = typeof(Order).GetProperty("Customer");
+            Assert.Same(customer, EntityRepositoryExtension.GetEntityField(customer).Property);
 
             var ids = Enumerable.Range(0, 50).Select(_ => EntityHelper.CreateUniqueString()).ToList();
             Assert.Equal(50, ids.Distinct().Count());

@@ -36,6 +36,7 @@ namespace Elvavo.RxEntityFramework.Tests
 
             DateTime? none = null;
             Assert.EndsWith("WHERE [P0].[Shipped] IS NULL", EntityContext.For<SalesOrder>().Select(dac).Where(x => x.Shipped == none).ToSql());
+            Assert.EndsWith("WHERE (([P0].[Id] >= @p0) AND ([P0].[Id] <= @p1))", EntityContext.For<SalesOrder>().Select(dac).Between<long>(x => x.Id, 1, 3).ToSql());
         }
 
         [Fact]

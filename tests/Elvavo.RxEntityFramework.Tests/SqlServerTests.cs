@@ -42,6 +42,7 @@ namespace Elvavo.RxEntityFramework.Tests
             string insert = repo.EntityDbService.GetInsertQueryWithItemQuery(item, DataBaseTypes.MsSql);
             Assert.StartsWith("INSERT INTO [Customer]  ([Name], [Level], [Active], [Joined], [CreatedAt]) VALUES('O''Neil', 0, 1, null, getdate());SELECT TOP(8192) [P0].[Id]", insert);
             Assert.EndsWith("WHERE 1=1    AND  [P0].[Id] = SCOPE_IDENTITY();", insert);
+            Assert.StartsWith("INSERT INTO `Customer`  (`Name`, `Level`, `Active`, `Joined`, `CreatedAt`)", repo.EntityDbService.GetInsertQueryWithItemQuery(item, DataBaseTypes.MySql));
 
             var loaded = Elvavo.RxControls.Data.DataModelConverter.ToModel<Customer>(Rows.Customer(2, "Bob"));
             repo.EntityService.ModelRaiseEvent(loaded);
@@ -72,10 +73,11 @@ namespace Elvavo.RxEntityFramework.Tests
                 repo.EntityDbService.GetUpdateQuery(loaded, DataBaseTypes.MsSql));
         }
 
+        const string cs = "Server=tcp:localhost,1;Database=rx;User Id=sa;Password=x;Encrypt=false;Connect Timeout=2;ConnectRetryCount=0";
+
         [Fact]
         public async Task SetFromProcedure_runs_the_callers_command_on_a_new_SqlDac()
         {
-            string cs = "Server=tcp:localhost,1;Database=rx;User Id=sa;Password=x;Encrypt=false;Connect Timeout=2;ConnectRetryCount=0";
             var repo = new EntityRepository<Customer> { Dac = new SqlDac { ConnectionString = cs } };
             var cmd = new SqlCommand("dbo.GetCustomers") { CommandType = System.Data.CommandType.StoredProcedure };
 
@@ -84,6 +86,26 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.NotNull(cmd.Connection);
             Assert.NotSame(repo.Dac, cmd.Connection);
             Assert.Contains("localhost,1", cmd.Connection.ConnectionString);
+        }
+
+        [Fact]
+        public void A_failed_SqlDac_command_drops_its_parameters_and_keeps_the_error_type()
+        {
+            var dac = new SqlDac { ConnectionString = cs };
+            dac.CommandText = "SELECT @a";
+            dac.AddParameter("@a", 1);
+
+            Assert.Throws<SqlException>(() => dac.ExecuteScalar());
+            Assert.Empty(dac.Command.Parameters);
+            Assert.Throws<SqlException>(() => dac.BeginTran());
+        }
+
+        [Fact]
+        public void SetSourceDac_without_a_Dac_creates_one_of_the_DbType()
+        {
+            var repo = new EntityRepository<Customer> { DbType = DataBaseTypes.MySql };
+            repo.SetSourceDac();
+            Assert.IsType<MySqlDac>(repo.Dac);
         }
     }
 }

@@ -223,7 +223,6 @@ namespace Elvavo.RxEntityFramework.DbDac
                         result.Add(item);
                     }
                 }
-                command.Parameters.Clear();
                 return result;
             }
             catch (Exception ex)
@@ -233,6 +232,7 @@ namespace Elvavo.RxEntityFramework.DbDac
             }
             finally
             {
+                command.Parameters.Clear();
                 if (reader != null && !reader.IsClosed) reader.Close();
                 if (autoConnection) Close();
             }

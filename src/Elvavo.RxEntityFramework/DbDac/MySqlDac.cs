@@ -268,7 +268,6 @@ namespace Elvavo.RxEntityFramework.DbDac
                 }
 
                 int result = _cmd.ExecuteNonQuery();
-                _cmd.Parameters.Clear();
                 return result;
             }
             catch (Exception ex)
@@ -277,6 +276,7 @@ namespace Elvavo.RxEntityFramework.DbDac
             }
             finally
             {
+                _cmd.Parameters.Clear();
                 _autoClose();
             }
         }
@@ -302,7 +302,6 @@ namespace Elvavo.RxEntityFramework.DbDac
                 }
 
                 result = _cmd.ExecuteScalar();
-                _cmd.Parameters.Clear();
                 return result;
             }
             catch (Exception ex)
@@ -311,6 +310,7 @@ namespace Elvavo.RxEntityFramework.DbDac
             }
             finally
             {
+                _cmd.Parameters.Clear();
                 _autoClose();
             }
         }
@@ -357,10 +357,11 @@ namespace Elvavo.RxEntityFramework.DbDac
         {
             _PrepareCommand();
             bool result = false;
+            MySqlConnection conn = _CreateConnection();
             try
             {
-                _conn.Open();
-                if (_conn.State == ConnectionState.Open)
+                conn.Open();
+                if (conn.State == ConnectionState.Open)
                 {
                     result = true;
                 }
@@ -371,11 +372,11 @@ namespace Elvavo.RxEntityFramework.DbDac
             }
             finally
             {
-                if (_conn.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    _conn.Close();
+                    conn.Close();
                 }
-                _conn.Dispose();
+                conn.Dispose();
             }
             return result;
         }
@@ -506,7 +507,6 @@ namespace Elvavo.RxEntityFramework.DbDac
                     using (DataSet ds = new DataSet())
                     {
                         da.Fill(ds);
-                        _cmd.Parameters.Clear();
                         return ds;
                     }
                 }
@@ -517,6 +517,7 @@ namespace Elvavo.RxEntityFramework.DbDac
             }
             finally
             {
+                _cmd.Parameters.Clear();
                 _autoClose();
             }
         }

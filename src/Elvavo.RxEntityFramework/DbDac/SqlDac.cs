@@ -104,10 +104,10 @@ namespace Elvavo.RxEntityFramework.DbDac
                 _cmd.Transaction = _tran;
                 return _tran;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 _tranClose();
-                throw new Exception(ex.Message);
+                throw;
             }
         }
 
@@ -176,11 +176,11 @@ namespace Elvavo.RxEntityFramework.DbDac
             {
                 _autoOpen();
                 int result = _cmd.ExecuteNonQuery();
-                _cmd.Parameters.Clear();
                 return result;
             }
             finally
             {
+                _cmd.Parameters.Clear();
                 _autoClose();
             }
         }
@@ -191,11 +191,11 @@ namespace Elvavo.RxEntityFramework.DbDac
             {
                 _autoOpen();
                 object result = _cmd.ExecuteScalar();
-                _cmd.Parameters.Clear();
                 return result;
             }
             finally
             {
+                _cmd.Parameters.Clear();
                 _autoClose();
             }
         }
@@ -220,10 +220,10 @@ namespace Elvavo.RxEntityFramework.DbDac
                 {
                     da.Fill(ds);
                 }
-                _cmd.Parameters.Clear();
             }
             finally
             {
+                _cmd.Parameters.Clear();
                 _autoClose();
             }
             OnExecuteDataset?.Invoke(this, ds);
@@ -250,18 +250,19 @@ namespace Elvavo.RxEntityFramework.DbDac
         public override bool ConnectionTest()
         {
             _PrepareCommand();
+            SqlConnection conn = (SqlConnection)CreateConnection();
             try
             {
-                _conn.Open();
-                return _conn.State == ConnectionState.Open;
+                conn.Open();
+                return conn.State == ConnectionState.Open;
             }
             finally
             {
-                if (_conn.State == ConnectionState.Open)
+                if (conn.State == ConnectionState.Open)
                 {
-                    _conn.Close();
+                    conn.Close();
                 }
-                _conn.Dispose();
+                conn.Dispose();
             }
         }
         #endregion

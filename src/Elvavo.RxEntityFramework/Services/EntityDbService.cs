@@ -79,6 +79,7 @@ namespace Elvavo.RxEntityFramework
 
         private void RefreshTableName(DataBaseTypes type)
         {
+            if (this.DbType != type) _query_start = _query_columns = null;
             this.DbType = type;
             if (type == DataBaseTypes.MySql)
             {
@@ -593,7 +594,7 @@ namespace Elvavo.RxEntityFramework
                     var sbRes = new StringBuilder();
                     foreach (var f in EntityCreateFields.ToList())
                     {
-                        string _val = type == DataBaseTypes.MsSql ? string.Format("[{0}]", f.ColumnName) : string.Format("{0}", f.ColumnName);
+                        string _val = type == DataBaseTypes.MsSql ? string.Format("[{0}]", f.ColumnName) : string.Format("`{0}`", f.ColumnName);
 
                         if (columnCount > 0)
                         {

@@ -32,8 +32,8 @@ namespace Elvavo.RxEntityFramework.V2.Query {
 
         public EntityQuerySession<T> Between<TValue>(Expression<Func<T, TValue>> property, TValue from, TValue to) {
             var body = ExpressionPathHelper.StripConvert(property.Body);
-            var left = Expression.GreaterThanOrEqual(body, Expression.Constant(from, body.Type));
-            var right = Expression.LessThanOrEqual(body, Expression.Constant(to, body.Type));
+            var left = Expression.GreaterThanOrEqual(body, Expression.Convert(Expression.Constant(from, typeof(TValue)), body.Type));
+            var right = Expression.LessThanOrEqual(body, Expression.Convert(Expression.Constant(to, typeof(TValue)), body.Type));
             var combined = Expression.AndAlso(left, right);
             var lambda = Expression.Lambda<Func<T, bool>>(combined, property.Parameters);
             _predicates.Add(lambda);

@@ -117,21 +117,21 @@ namespace Elvavo.RxEntityFramework.V2.Query.Translation
             {
                 string left = TryTranslateColumn(expression.Object);
                 object value = GetValue(expression.Arguments[0]);
-                return "(" + left + " LIKE " + CreateParameter("%" + Convert.ToString(value) + "%") + ")";
+                return "(" + left + " LIKE " + CreateParameter("%" + EscapeLike(value) + "%") + ")";
             }
 
             if (expression.Method.Name == "StartsWith" && expression.Object != null && expression.Object.Type == typeof(string))
             {
                 string left = TryTranslateColumn(expression.Object);
                 object value = GetValue(expression.Arguments[0]);
-                return "(" + left + " LIKE " + CreateParameter(Convert.ToString(value) + "%") + ")";
+                return "(" + left + " LIKE " + CreateParameter(EscapeLike(value) + "%") + ")";
             }
 
             if (expression.Method.Name == "EndsWith" && expression.Object != null && expression.Object.Type == typeof(string))
             {
                 string left = TryTranslateColumn(expression.Object);
                 object value = GetValue(expression.Arguments[0]);
-                return "(" + left + " LIKE " + CreateParameter("%" + Convert.ToString(value)) + ")";
+                return "(" + left + " LIKE " + CreateParameter("%" + EscapeLike(value)) + ")";
             }
 
             throw new NotSupportedException(string.Format("Method '{0}' is not supported.", expression.Method.Name));
@@ -231,6 +231,14 @@ namespace Elvavo.RxEntityFramework.V2.Query.Translation
             var lambda = Expression.Lambda<Func<object>>(
                 Expression.Convert(expression, typeof(object)));
             return lambda.Compile()();
+        }
+
+        /// <summary>
+        /// Text searched as it is: T-SQL LIKE wildcards ([, %, _) in brackets
+        /// </summary>
+        private static string EscapeLike(object value)
+        {
+            return Convert.ToString(value).Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]");
         }
 
         private string CreateParameter(object value)
