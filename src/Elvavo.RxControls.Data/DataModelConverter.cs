@@ -70,6 +70,7 @@ namespace Elvavo.RxControls.Data
                 }
                 catch (Exception )
                 {
+                    throw;
                 }
             }
 
@@ -138,6 +139,7 @@ namespace Elvavo.RxControls.Data
                 }
                 catch (Exception )
                 {
+                    throw;
                 }
             }
 
@@ -208,6 +210,7 @@ namespace Elvavo.RxControls.Data
                 }
                 catch (Exception )
                 {
+                    throw;
                 }
             }
 
@@ -278,6 +281,7 @@ namespace Elvavo.RxControls.Data
                 }
                 catch (Exception )
                 {
+                    throw;
                 }
             }
 
@@ -362,7 +366,7 @@ namespace Elvavo.RxControls.Data
                 {
                     if (!IgnoreList.Contains(pi.Name))
                     {
-                        if (pi.GetGetMethod().IsVirtual)
+                        if (pi.GetGetMethod() == null || pi.GetGetMethod().IsVirtual)
                             continue;
                         if (pi.SetMethod == null)
                         {

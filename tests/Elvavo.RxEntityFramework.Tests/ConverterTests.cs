@@ -25,6 +25,11 @@ namespace Elvavo.RxEntityFramework.Tests
             public DateTime? Seen { get; set; }
         }
 
+        public class WithSetterOnly : Scored
+        {
+            public string Secret { set { } }
+        }
+
         static DataTable Table()
         {
             var table = new DataTable();
@@ -49,6 +54,12 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.NotSame(models[0], snapshot);
             Assert.Equal((1, "a", (int?)40), (snapshot.Id, snapshot.Name, snapshot.Points));
             Assert.Equal("b", ((Scored)DataModelConverter.ToModel(typeof(Scored), RowWithAlias(), "E1")).Name);
+
+            var bad = Table();
+            bad.Columns.Remove("Points");
+            bad.Columns.Add("Points", typeof(string));
+            bad.Rows[0]["Points"] = "many";
+            Assert.Throws<FormatException>(() => DataModelConverter.ToModels<Scored>(bad));
         }
 
         static DataRow RowWithAlias()
@@ -70,6 +81,7 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.Equal(new[] { "Name", "Points" }, changed);
             Assert.True(DataModelConverter.PublicInstancePropertiesEqual(a, new Scored { Id = 1, Name = "a", Points = 3 }, ref changed));
             Assert.Empty(changed);
+            Assert.True(DataModelConverter.PublicInstancePropertiesEqual(new WithSetterOnly { Id = 1 }, new WithSetterOnly { Id = 1 }, ref changed));
 
             var copy = new Scored();
             DataModelConverter.PublicInstancePropertiesCopy(a, copy);

@@ -17,6 +17,7 @@ namespace Elvavo.RxEntityFramework.Tests
             public int? Maybe { get; set; }
             public DateTime Day { get; set; }
             public Row Child { get; set; }
+            public Row Other { get; set; }
         }
 
         static Row Sample() => new Row { Text = "Apple pie", Count = 5, Price = 2.5m, Day = new DateTime(2025, 3, 5, 14, 0, 0), Child = new Row { Text = "inner", Count = 1 } };
@@ -46,6 +47,10 @@ namespace Elvavo.RxEntityFramework.Tests
             EntityHelper.SetPropValue(row, "Maybe", "12");
             Assert.Equal(12, row.Maybe);
             Assert.Throws<InvalidCastException>(() => EntityHelper.SetPropValue(row, "Count", "x"));
+            row.Child.Other = new Row();
+            var leaf = new Row();
+            EntityHelper.SetPropValue(row, "Child.Other.Child", leaf);
+            Assert.Same(leaf, row.Child.Other.Child);
             Assert.Contains("캐시 히트", EntityHelper.GetPerformanceStats());
         }
 
@@ -62,6 +67,7 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.Equal("Banana", Match("Price", "= 9").Single().Text);
             Assert.Empty(Match("Count", "5"));
             Assert.Equal("Apple pie", Match("Day", "2025-03-05").Single().Text);
+            Assert.Equal("Banana", Match("Day", "20250306").Single().Text);
             Assert.Empty(Match("Maybe", "=1"));
             var both = new List<EntityFilterCondition> { new EntityFilterCondition { FieldName = "Text", Condition = "a" }, new EntityFilterCondition { FieldName = "Count", Condition = "<10" } };
             Assert.Equal("Apple pie", ((Row)EntityHelper.Filter(rows.Cast<object>(), both).Single()).Text);

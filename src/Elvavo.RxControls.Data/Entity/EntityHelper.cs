@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -88,7 +89,7 @@ namespace Elvavo.RxControls.Data.Entity
 
             List<string> props = name.Split('.').ToList();
             string targetFieldName = props.Last();
-            props.Remove(props.Last());
+            props.RemoveAt(props.Count - 1);
 
             Type type = obj.GetType();
             object currentObject = obj;
@@ -111,7 +112,7 @@ namespace Elvavo.RxControls.Data.Entity
             {
                 List<string> props = name.Split('.').ToList();
                 string targetFieldName = props.Last();
-                props.Remove(props.Last());
+                props.RemoveAt(props.Count - 1);
 
                 Type tObj = type;
 
@@ -151,7 +152,7 @@ namespace Elvavo.RxControls.Data.Entity
 
             List<string> props = name.Split('.').ToList();
             string targetFieldName = props.Last();
-            props.Remove(props.Last());
+            props.RemoveAt(props.Count - 1);
 
             Type type = obj.GetType();
             object currentObject = obj;
@@ -234,7 +235,7 @@ namespace Elvavo.RxControls.Data.Entity
 
             List<string> props = entity.Split('.').ToList();
             string targetFieldName = props.Last();
-            props.Remove(props.Last());
+            props.RemoveAt(props.Count - 1);
 
             Type type = entityType;
 
@@ -477,7 +478,7 @@ namespace Elvavo.RxControls.Data.Entity
             if (propertyValue is DateTime dateTimeValue)
             {
                 // "20250305" 형식의 문자열을 DateTime으로 변환하여 비교
-                if (DateTime.TryParse(condition, out var parsedDate))
+                if (DateTime.TryParseExact(condition, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsedDate) || DateTime.TryParse(condition, out parsedDate))
                 {
                     return dateTimeValue.Date == parsedDate.Date;
                 }
@@ -498,7 +499,7 @@ namespace Elvavo.RxControls.Data.Entity
             var nullableDate = propertyValue as DateTime?;
             if (nullableDate.HasValue)
             {
-                if (DateTime.TryParse(condition, out var parsedDate))
+                if (DateTime.TryParseExact(condition, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsedDate) || DateTime.TryParse(condition, out parsedDate))
                 {
                     return nullableDate.Value.Date == parsedDate.Date;
                 }
