@@ -98,6 +98,14 @@ namespace Elvavo.RxEntityFramework.Tests
         }
 
         [Fact]
+        public void SetSourceDac_without_a_Dac_creates_one_of_the_DbType()
+        {
+            var repo = new EntityRepository<Customer> { DbType = DataBaseTypes.MySql };
+            repo.SetSourceDac();
+            Assert.IsType<MySqlDac>(repo.Dac);
+        }
+
+        [Fact]
         public async Task Save_updates_only_the_changed_columns_and_deletes_removed_items()
         {
             var repo = Db.Repo<Customer>();

@@ -99,13 +99,5 @@ namespace Elvavo.RxEntityFramework.Tests
             Assert.Empty(dac.Command.Parameters);
             Assert.Throws<SqlException>(() => dac.BeginTran());
         }
-
-        [Fact]
-        public void SetSourceDac_without_a_Dac_creates_one_of_the_DbType()
-        {
-            var repo = new EntityRepository<Customer> { DbType = DataBaseTypes.MySql };
-            repo.SetSourceDac();
-            Assert.IsType<MySqlDac>(repo.Dac);
-        }
     }
 }
